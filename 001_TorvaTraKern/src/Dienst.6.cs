@@ -1,0 +1,5 @@
+namespace TorvaTra.Kern;
+
+public sealed partial class Dienst
+{
+}
