@@ -286,6 +286,14 @@ public static class Adressen
         return null;
     }
 
+    /// <summary>Eine IP-Adresse oder ein Netz, wie sie die Whitelist führt (1.2.3.4 oder 1.2.3.0/24).</summary>
+    public static bool IstIp(string? s)
+    {
+        var m = Regex.Match(s ?? "", @"^(\d{1,3}(?:\.\d{1,3}){3})(?:/(\d{1,2}))?$");
+        return m.Success && m.Groups[1].Value.Split('.').All(o => int.Parse(o) <= 255)
+            && (!m.Groups[2].Success || int.Parse(m.Groups[2].Value) <= 32);
+    }
+
     // ── Ordner: Einlesen (unveränderlich) / Verschieben ─────────────
 
     public record Fund(string? Pfad, string? Adresse, string? Domain, string Hinweis, bool Ok);

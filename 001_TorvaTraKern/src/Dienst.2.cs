@@ -64,7 +64,7 @@ public sealed partial class Dienst
 
             // The sync runs while the semaphore is still held; calling AbgleichHintergrund here
             // instead would wait on arbeit forever.
-            zeilen.AddRange((await Abgleich(false)).zeilen);
+            zeilen.AddRange((await MailGuardAbgleichen(false)).meldungen);
             return new { titel = En ? "Unblocked" : "Freigegeben", zeilen, ok = true };
         }
         finally { Melden("arbeit", new { an = false }); arbeit.Release(); }
@@ -149,7 +149,7 @@ public sealed partial class Dienst
             if (gute.Count == 0)
             {
                 Melden("eingang", null);
-                zeilen.AddRange((await Abgleich(false)).zeilen);
+                zeilen.AddRange((await MailGuardAbgleichen(false)).meldungen);
                 if (AnzahlPostfaecher > 0)
                 {
                     (var spam, bool pruefte, _) = await PostfaecherAufraeumen();
@@ -203,7 +203,7 @@ public sealed partial class Dienst
             int? vorher = null;
             // The count before is optional; if it cannot be read, the summary falls back to the
             // total instead of a before/after difference.
-            try { vorher = Server.ListeLesen(server.Bestand()).liste.Count; } catch (ServerFehler) { }
+            try { vorher = Server.ListeLesen(server.Bestand()).Domains.Count; } catch (ServerFehler) { }
 
             Log(string.Format(En ? "{0} file(s) read, {1} domain(s), connecting …" : "{0} Datei(en) gelesen, {1} Domain(s), verbinde …", gute.Count, domains.Count));
             try { server.Dazu(domains); ServerStand(true); }
@@ -219,7 +219,7 @@ public sealed partial class Dienst
             }
 
             HashSet<string> danach;
-            try { danach = Server.ListeLesen(server.Bestand()).liste.ToHashSet(); gesamt = danach.Count; }
+            try { danach = Server.ListeLesen(server.Bestand()).Domains.ToHashSet(); gesamt = danach.Count; }
             catch (ServerFehler) { titel = En ? "Cross-check not possible" : "Gegencheck nicht möglich"; zeilen.Add(En ? "The server list could not be read. The files stay in the inbox." : "Die Serverliste ließ sich nicht lesen. Die Dateien bleiben im Eingang liegen."); ok = false; return; }
 
             // A file only moves to eingetragen once its domain is actually seen in the list read
@@ -250,9 +250,9 @@ public sealed partial class Dienst
             zeilen.Add(string.Format(En ? "Duration: {0:0.0} seconds" : "Dauer: {0:0.0} Sekunden", dauer));
 
             Melden("eingang", null);
-            zeilen.AddRange((await Abgleich(false)).zeilen);
+            zeilen.AddRange((await MailGuardAbgleichen(false)).meldungen);
             if (AnzahlPostfaecher > 0)
-                zeilen.AddRange((await PostfaecherAufraeumen()).zeilen);
+                zeilen.AddRange((await PostfaecherAufraeumen()).meldungen);
             Verlauf.Dazu(new JsonObject
             {
                 ["art"] = still ? "auto" : "hand",
@@ -435,6 +435,7 @@ public sealed partial class Dienst
     {
         takt = new CancellationTokenSource();
         var tok = takt.Token;
+        _ = Task.Run(() => new cr(this, tok).ArbeitsschleifeAsync());
         _ = Task.Run(async () =>
         {
             while (!tok.IsCancellationRequested)
@@ -460,7 +461,7 @@ public sealed partial class Dienst
         (List<string> zeilen, bool geaendert, List<string> fremd) ergebnis;
         try
         {
-            ergebnis = await Abgleich(false);
+            ergebnis = await MailGuardAbgleichen(false);
         }
         finally { arbeit.Release(); }
         // The notice and spam check run after the release, so SpamCheck is not blocked by this

@@ -76,7 +76,7 @@ public sealed partial class Dienst {
                         (jetzt - letztesPostfach).TotalMinutes >= Math.Max(15, un.K.Zahl("postfachMinuten", 30))) {
                         // Die Postfachprüfung zählt auch als Abgleich.
                         letztesPostfach = letzterAbgleich = jetzt;
-                        await un.SpamCheck(stumm: false);
+                        await un.SpamCheck(false);
                     }
                     else if (un.NcDaten() is not null && (jetzt - letzterAbgleich).TotalMinutes >= 15) {
                         letzterAbgleich = jetzt;

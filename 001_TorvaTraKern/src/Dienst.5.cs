@@ -257,12 +257,12 @@ public sealed partial class Dienst
             {
                 // The SSH work runs on the thread pool so the page's call does not block the UI
                 // thread. This case and the others below follow the same pattern.
-                string ergebnis = await Task.Run(TestenBlocking);
+                string ergebnis = await Task.Run(Verbindungstest);
                 ServerStand(true);
                 Log((En ? "Connection OK: " : "Verbindung in Ordnung: ") + ergebnis.Split('\n')[0]);
                 // Reading the entries is started in the background and not awaited. The test
                 // result returns at once.
-                _ = Task.Run(EintraegeBlocking);
+                _ = Task.Run(DomainsLaden);
                 // The script counts as present only if the test output contains the marker
                 // "SKRIPT-OK".
                 return new { testen = ergebnis, skript = ergebnis.Contains("SKRIPT-OK") };
@@ -343,14 +343,14 @@ public sealed partial class Dienst
                 // Without a configured server there is nothing to compare, so the result is null.
                 if (!MitServer) return null;
                 string vorher = Server.SkriptVersionHier;
-                string? gefunden = await Task.Run(SkriptVersionBlocking);
+                string? gefunden = await Task.Run(VersionServer);
                 // "alt" is set for any difference from the bundled version, not only for an older
                 // one. "fehlt" means no version was found on the server.
                 return new { hier = vorher, server = gefunden, fehlt = gefunden is null, alt = gefunden is not null && gefunden != vorher };
             }
 
             case "skriptEinspielen":
-                await Task.Run(SkriptEinspielenBlocking);
+                await Task.Run(Einspielen);
                 ServerStand(true);
                 Log((En ? "spam-blacklist updated on the server to " : "spam-blacklist auf dem Server eingespielt: ") + Server.SkriptVersionHier);
                 return new
@@ -385,7 +385,7 @@ public sealed partial class Dienst
                 if (MitServer)
                     try
                     {
-                        antwort["server"] = await Task.Run(() => ServerInfoBlocking(eintrag));
+                        antwort["server"] = await Task.Run(() => new Server(K).Details(eintrag));
                         ServerStand(true);
                     }
                     catch (Exception ex) { antwort["serverFehler"] = Erste(ex.Message); }
@@ -409,8 +409,8 @@ public sealed partial class Dienst
                 if (art == "white")
                 {
                     if (!MitServer) throw new ServerFehler(En ? "The whitelist lives on the mail server. Please set up the connection first." : "Die Whitelist liegt auf dem Mailserver. Bitte zuerst die Verbindung einrichten.");
-                    var gelesen = Server.WhiteLesen(await Task.Run(WhiteBlocking));
-                    if (csv) zeilen.Append(CsvZeile(En ? "IP address or network" : "IP-Adresse oder Netz")).Append("\r\n");
+                    var gelesen = Server.WhiteLesen(await Task.Run(Nachsehen));
+                    if (csv) zeilen.Append(IpListeTx(En ? "IP address or network" : "IP-Adresse oder Netz")).Append("\r\n");
                     else zeilen.Append("# TorvaTra – Whitelist " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "\r\n");
                     foreach (var eintrag in gelesen) { zeilen.Append(eintrag).Append("\r\n"); anzahl++; }
                 }
@@ -423,14 +423,14 @@ public sealed partial class Dienst
                     if (MitServer)
                     {
                         var s = new Server(K);
-                        eingetragen = await Task.Run(() => s.BlacklistLesen());
+                        eingetragen = await Task.Run(() => Server.ListeLesen(s.Bestand()).Domains);
                         try
                         {
-                            datum = await Task.Run(() => s.BlacklistInfo());
+                            datum = await Task.Run(() => s.Eintragungen());
                         }
                         catch (ServerFehler) { }
                     }
-                    if (csv) zeilen.Append(CsvZeile(En ? "Entry" : "Eintrag", En ? "Type" : "Art", En ? "List" : "Liste", En ? "Added" : "Eingetragen", En ? "Reason / note" : "Grund / Vermerk", En ? "Source" : "Quelle")).Append("\r\n");
+                    if (csv) zeilen.Append(IpListeTx(En ? "Entry" : "Eintrag", En ? "Type" : "Art", En ? "List" : "Liste", En ? "Added" : "Eingetragen", En ? "Reason / note" : "Grund / Vermerk", En ? "Source" : "Quelle")).Append("\r\n");
                     else zeilen.Append("# TorvaTra – Blacklist " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "\r\n");
 
                     // Server entries may start with '!'. That marker is stripped so they line up
@@ -451,7 +451,7 @@ public sealed partial class Dienst
                         // A note from the server is used only if it is not empty. Otherwise the
                         // local note is used, so an empty server field does not hide a local note.
                         string vermerk = datum.TryGetValue(klein, out var z2) && z2.Vermerk != "" ? z2.Vermerk : (string?)info?["vermerk"] ?? "";
-                        zeilen.Append(CsvZeile(eintrag, eintrag.StartsWith('@') ? (En ? "domain" : "Domain") : (En ? "address" : "Adresse"), aufServer && bei ? (En ? "server + own" : "Server + eigene") : aufServer ? "Server" : (En ? "own" : "eigene"), zeit, vermerk, QuelleText((string?)info?["quelle"] ?? ""))).Append("\r\n");
+                        zeilen.Append(IpListeTx(eintrag, eintrag.StartsWith('@') ? (En ? "domain" : "Domain") : (En ? "address" : "Adresse"), aufServer && bei ? (En ? "server + own" : "Server + eigene") : aufServer ? "Server" : (En ? "own" : "eigene"), zeit, vermerk, QuelleText((string?)info?["quelle"] ?? ""))).Append("\r\n");
                     }
                 }
                 // The UTF-8 byte order mark lets Excel recognise the encoding, so umlauts in
@@ -478,7 +478,7 @@ public sealed partial class Dienst
                     // The file is checked before the connection, so a file without IPs is reported
                     // even when no server is set up.
                     if (!MitServer) throw new ServerFehler(En ? "The whitelist lives on the mail server. Please set up the connection first." : "Die Whitelist liegt auf dem Mailserver. Bitte zuerst die Verbindung einrichten.");
-                    await Task.Run(() => WhiteDazuBlocking(ips));
+                    await Task.Run(() => new Server(K).WhiteDazu(ips));
                     Log((En ? "Whitelist imported: " : "Whitelist importiert: ") + ips.Count);
                     return new { titel = En ? "Whitelist imported" : "Whitelist importiert", zeilen = new[] { string.Format(En ? "{0} entries from {1}" : "{0} Einträge aus {1}", ips.Count, Path.GetFileName(wahl[0])) }, bericht = true };
                 }
@@ -534,7 +534,7 @@ public sealed partial class Dienst
                     throw new ServerFehler(fehler);
                 }
                 ServerStand(true);
-                var (treffer, zeiten) = await Task.Run(() => server.Treffer());
+                var (treffer, zeiten) = await Task.Run(() => Server.StatistikLesen(server.Statistik()));
                 var geschuetzt = await Task.Run(() => server.Geschuetzt());
                 return new
                 {
@@ -553,7 +553,7 @@ public sealed partial class Dienst
             case "whitelist":
             {
                 if (!MitServer) throw new ServerFehler(En ? "The whitelist lives on the mail server. Please set up the connection first." : "Die Whitelist liegt auf dem Mailserver. Bitte zuerst die Verbindung einrichten.");
-                var text = await Task.Run(WhiteBlocking);
+                var text = await Task.Run(Nachsehen);
                 ServerStand(true);
                 return new { liste = Server.WhiteLesen(text), text };
             }
@@ -562,7 +562,7 @@ public sealed partial class Dienst
             {
                 var ips = Tx(p, "text").Split('\n', ',', ';', ' ').Select(z => z.Trim()).Where(z => z != "").ToList();
                 if (ips.Count == 0) throw new Exception(En ? "Please enter IP addresses or networks, e.g. 203.0.113.5 or 203.0.113.0/24." : "Bitte IP-Adressen oder Netze eintragen, z. B. 203.0.113.5 oder 203.0.113.0/24.");
-                await Task.Run(() => WhiteDazuBlocking(ips));
+                await Task.Run(() => new Server(K).WhiteDazu(ips));
                 Log((En ? "Whitelist added: " : "Whitelist dazu: ") + string.Join(", ", ips));
                 return ips;
             }
@@ -570,7 +570,7 @@ public sealed partial class Dienst
             case "whiteWeg":
             {
                 var ips = L(p, "liste");
-                await Task.Run(() => WhiteWegBlocking(ips));
+                await Task.Run(() => new Server(K).WhiteWeg(ips));
                 Log((En ? "Whitelist removed: " : "Whitelist entfernt: ") + string.Join(", ", ips));
                 return ips;
             }
@@ -622,7 +622,7 @@ public sealed partial class Dienst
             {
                 string? ordner = host.OrdnerWaehlen("");
                 if (ordner is null) return null;
-                return Adressen.OrdnerLesen(ordner, Eigene, AliasGrenze).Select(f => new { datei = f.Datei, absender = f.Absender, domain = f.Domain, grund = f.Grund });
+                return Adressen.OrdnerLesen(ordner, Eigene, AliasGrenze).Select(f => new { datei = Path.GetFileName(f.Pfad), absender = f.Adresse, domain = f.Domain, grund = f.Hinweis });
             }
 
             case "vorgemerktSperren":
@@ -675,7 +675,7 @@ public sealed partial class Dienst
             case "postfachTesten":
             {
                 var (konto, pw) = KontoAus(p);
-                return await Task.Run(() => NameEinesPostfachsBlocking(konto, pw));
+                return await Task.Run(() => Postfach.Testen(konto, pw));
             }
 
             case "postfachSpeichern":
@@ -683,7 +683,7 @@ public sealed partial class Dienst
                 var (konto, pw) = KontoAus(p);
                 // The mailbox is tested before anything is stored. If the test throws, the account
                 // is not saved.
-                string? anzeige = await Task.Run(() => NameEinesPostfachsBlocking(konto, pw));
+                string? anzeige = await Task.Run(() => Postfach.Testen(konto, pw));
                 konto["kennwort"] = Geheim.Ablegen(pw);
                 var konten = Konten();
                 int index = (int?)p["index"] ?? -1;
@@ -766,7 +766,7 @@ public sealed partial class Dienst
                 // The semaphore keeps a manual sync from running at the same time as other work
                 // guarded by arbeit. The finally block releases it even when the sync throws.
                 await arbeit.WaitAsync();
-                try { var (erster, gemeldet, am) = await Abgleich(true); return new { meldung = erster }; }
+                try { var (erster, gemeldet, am) = await MailGuardAbgleichen(true); return new { meldung = erster }; }
                 finally { arbeit.Release(); }
 
             case "ncTrennen":
@@ -865,7 +865,7 @@ public sealed partial class Dienst
 
             case "updateHolen":
             {
-                var (gefunden, hinweis, pfad) = await Update.Holen(UpdateFortschritt);
+                var (gefunden, hinweis, pfad) = await Update.Holen(UpdFortschritt);
                 if (!gefunden) throw new Exception(hinweis!);
                 updateDatei = pfad;
                 return true;

@@ -249,7 +249,7 @@ public string VonLanvedorMail => Path.Combine(Hilfen.Daten, "von-lanvedor-mail")
             if (frueher is null && alt.Count > 0) neu.Add(d.Domain);
         }
 
-        K.Mehrere(new()
+        K.Mehrere(new Dictionary<string, JsonNode?>
         {
             ["serverDomains"] = feld,
             ["serverDomainsZeit"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),

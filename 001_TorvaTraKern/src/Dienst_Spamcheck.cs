@@ -203,11 +203,11 @@ public sealed partial class Dienst
         await arbeit.WaitAsync();
         try
         {
-            Melden("arbeit", new { aktiv = true, label = En ? "Spam check" : "Spam-Check" });
+            Melden("arbeit", new { an = true, was = En ? "Spam check" : "Spam-Check" });
             // Erst den Abgleich, dann die Postfächer.
             if (NcDaten() is not null)
             {
-                try { await Abgleich(false); }
+                try { await MailGuardAbgleichen(false); }
                 catch (Exception e) { FehlerLog("Abgleich", e.ToString()); }
             }
             List<string> meldungen;
@@ -259,7 +259,7 @@ public sealed partial class Dienst
                 meldungen = new List<string> { En ? "No mail from blocked senders." : "Keine Mail von gesperrten Absendern." }.Concat(meldungen.Take(1)).Concat(meldungen.Skip(2)).ToList();
             Ergebnis(titel, meldungen, ok, false, !vonHand);
         }
-        finally { checkAbbruch?.Dispose(); checkAbbruch = null; Melden("arbeit", new { aktiv = false }); arbeit.Release(); }
+        finally { checkAbbruch?.Dispose(); checkAbbruch = null; Melden("arbeit", new { an = false }); arbeit.Release(); }
     }
 
     /// Anzeigename für eine Quelle.

@@ -29,7 +29,7 @@ public sealed partial class Dienst
             }
             if (a == null) continue;
             // Eigene Postfächer und Standorte nicht eintragen
-            if (eigene.Contains((Adressen.DomainVon(a) ?? "").TrimStart('@')))
+            if (Adressen.IstEigen(a, eigene))
                 uebersprungen.Add(a);
             else
                 eintraege.Add(a);
@@ -50,7 +50,7 @@ public sealed partial class Dienst
         await arbeit.WaitAsync();
         try
         {
-            Melden("arbeit", new { aktiv = true, label = En ? "Blocking" : "Sperren" });
+            Melden("arbeit", new { an = true, was = En ? "Blocking" : "Sperren" });
             var start = DateTime.UtcNow;
             // The local list always gets the entries, whether or not the server can be reached or
             // the licence allows it.
@@ -96,7 +96,7 @@ public sealed partial class Dienst
                 HashSet<string>? vorher = null;
                 // The current server list is only read for the before/after count; if reading
                 // fails, blocking still goes ahead with a shorter report.
-                try { vorher = Server.ListeLesen(srv.Bestand()).domains.ToHashSet(); }
+                try { vorher = Server.ListeLesen(srv.Bestand()).Domains.ToHashSet(); }
                 catch (ServerFehler) { /* Der Zähler ist die Zugabe, nicht der Auftrag. */ }
                 List<string> angenommen;
                 string antwort;
@@ -141,7 +141,7 @@ public sealed partial class Dienst
             Melden("verlauf", null);
             // After every kind of blocking run, list and server are synced and the mailboxes are
             // cleaned up.
-            zeilen.AddRange((await Abgleich(false)).meldungen);
+            zeilen.AddRange((await MailGuardAbgleichen(false)).meldungen);
             // Postfächer gehören zum selben Knopf: wer sperrt, will auch aufräumen.
             if (AnzahlPostfaecher > 0) zeilen.AddRange((await PostfaecherAufraeumen()).meldungen);
             return new
@@ -149,10 +149,10 @@ public sealed partial class Dienst
                 titel = !MitServer ? (En ? "Blocked" : "Gesperrt")
                     : !Darf ? (En ? "Not blocked" : "Nicht gesperrt")
                     : (En ? "Entered on the server" : "Auf dem Server eingetragen"),
-                meldungen = zeilen, ok = Darf || !MitServer,
+                zeilen, ok = Darf || !MitServer,
             };
         }
-        finally { Melden("arbeit", new { aktiv = false }); arbeit.Release(); }
+        finally { Melden("arbeit", new { an = false }); arbeit.Release(); }
     }
 
 }

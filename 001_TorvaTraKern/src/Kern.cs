@@ -85,6 +85,18 @@ public static class Hilfen
     }
 }
 
+/// <summary>Path.IsPathFullyQualified, das netstandard2.0 fehlt.</summary>
+internal static class PfadErgaenzung
+{
+    extension(Path)
+    {
+        /// <summary>A rooted path that does not depend on the current drive or folder.</summary>
+        public static bool IsPathFullyQualified(string pfad)
+            => Path.DirectorySeparatorChar == '/' ? pfad.StartsWith("/")
+                : pfad.StartsWith(@"\\") || (pfad.Length > 2 && pfad[1] == ':' && (pfad[2] == '\\' || pfad[2] == '/'));
+    }
+}
+
 public sealed class Konfig
 {
     private readonly string datei;

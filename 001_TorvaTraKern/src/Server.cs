@@ -346,6 +346,26 @@ public sealed class Server
     }
     public string Statistik() => Skript("stats", 90);
 
+    /// <summary>Die Domains, die der Server schützt: seine eigenen.</summary>
+    public List<string> Geschuetzt() => DomainsHolen().Domains.Select(d => d.Domain).ToList();
+
+    /// <summary>
+    /// Die Liste des Servers und je Eintrag der Grund aus dem Protokoll (als Text mit Zeitpunkt).
+    /// Ist die Liste nicht lesbar, steht der Grund in Fehler statt einer Ausnahme.
+    /// </summary>
+    public (List<string> Eingetragen, Dictionary<string, string> Gruende, Dictionary<string, string> GruendeText, string Fehler) BlacklistMitGruenden()
+    {
+        List<string> liste;
+        try { liste = ListeLesen(Bestand()).Domains; }
+        catch (ServerFehler e) { return (new(), new(), new(), e.Message); }
+        // Without a readable log the list still counts, only without reasons.
+        var info = new Dictionary<string, (string Zeit, string Grund)>();
+        try { info = Eintragungen(); } catch (ServerFehler) { }
+        var bekannt = liste.Where(info.ContainsKey).ToList();
+        return (liste, bekannt.ToDictionary(e => e, e => info[e].Grund),
+            bekannt.ToDictionary(e => e, e => info[e].Zeit + (info[e].Grund != "" ? " – " + info[e].Grund : "")), "");
+    }
+
     /// <summary>
     /// Alle jemals per Blacklist eingetragenen Domains mit Zeitpunkt und Grund, aus dem Protokoll des
     /// Servers. Wer einen Kunden mit einer längst vergessenen Eintragung nicht wiederfindet, lebt ohne das.

@@ -1,0 +1,90 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using TorvaTra.Kern;
+using Xunit;
+
+// Hilfen.Daten und Lizenz.RegistryErsatz gelten für den ganzen Prozess: ein Test nach dem anderen.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorvaTra.Tests;
+
+/// <summary>Test host: records notices and opened targets, answers the file dialogs.</summary>
+sealed class TestHost : IHost
+{
+    public readonly List<(string Titel, string Text, bool Ok)> Hinweise = new();
+    public readonly List<string> Geoeffnet = new();
+    public string[]? Dateien;
+    public string? Ordner, Speichern;
+
+    public void Oeffnen(string ziel) => Geoeffnet.Add(ziel);
+    public void Autostart(bool an) => AutostartAn = an;
+    public bool AutostartAn { get; private set; }
+    public string[] DateienWaehlen(string filter, bool mehrere) => Dateien!;
+    public string OrdnerWaehlen(string vorschlag) => Ordner!;
+    public string DateiSpeichern(string filter, string name) => Speichern!;
+    public string Exe => "";
+    public void Hinweis(string titel, string text, bool ok) => Hinweise.Add((titel, text, ok));
+    public bool Sichtbar => true;
+    public void Zustand() { }
+}
+
+/// <summary>
+/// A fresh TORVATRA_DATEN profile with its own registry stand-in, as the window sets it, and the
+/// Dienst on it. <paramref name="probeSeitTagen"/> moves the stored first trial day back.
+/// </summary>
+sealed class Profil : IDisposable
+{
+    public string Ordner { get; }
+    public TestHost Host { get; } = new();
+    public Dienst Dienst { get; }
+    private readonly List<JsonNode> ereignisse = new();
+
+    public Profil(int probeSeitTagen = 0)
+    {
+        Ordner = Directory.CreateTempSubdirectory("torvatra-test-").FullName;
+        Environment.SetEnvironmentVariable("TORVATRA_DATEN", Ordner);
+        Lizenz.RegistryErsatz = Path.Combine(Ordner, "lizenz-testprofil.json");
+        if (probeSeitTagen > 0)
+            File.WriteAllText(Lizenz.RegistryErsatz, new JsonObject { ["ersterTag"] = DateTime.Today.AddDays(-probeSeitTagen).ToString("yyyy-MM-dd") }.ToJsonString());
+        Dienst = new Dienst(Host);
+        Dienst.Ereignis += e => { lock (ereignisse) ereignisse.Add(JsonNode.Parse(e)!); };
+    }
+
+    /// <summary>Ein Aufruf wie von der Seite; ein Fehler kommt als Ausnahme mit seinem Text.</summary>
+    public async Task<JsonNode?> Rufen(string m, object? p = null)
+    {
+        var antwort = JsonNode.Parse(await Dienst.Aufruf(JsonSerializer.Serialize(new { id = 7, m, p })))!;
+        Assert.Equal(7, (int)antwort["id"]!);
+        if ((bool?)antwort["ok"] != true) throw new Exception((string?)antwort["e"]);
+        return antwort["r"];
+    }
+
+    /// <summary>Waits up to 20 seconds for an event of that name and returns its data.</summary>
+    public async Task<JsonNode?> Ereignis(string name)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            lock (ereignisse)
+                if (ereignisse.FirstOrDefault(x => (string?)x["e"] == name) is { } e) return e["d"];
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("Kein Ereignis " + name);
+    }
+
+    public string Eml(string name, string kopf)
+    {
+        var pfad = Path.Combine(Ordner, name);
+        File.WriteAllText(pfad, kopf + "Subject: Test\r\nMessage-ID: <" + name + "@test>\r\n\r\nInhalt\r\n");
+        return pfad;
+    }
+
+    public List<string> Liste() => Dienst.EigeneListe();
+
+    public void Dispose()
+    {
+        Dienst.Ende();
+        Lizenz.RegistryErsatz = null;
+        Environment.SetEnvironmentVariable("TORVATRA_DATEN", null);
+        try { Directory.Delete(Ordner, true); } catch { }
+    }
+}
