@@ -129,7 +129,7 @@ internal sealed class Hauptfenster : Form, IHost
     }
 
     private bool En => dienst.K.Text("sprache", "") == "en";
-    private int S(int px) => (int)Math.Round(px * DeviceDpi / 96.0);
+    private int S(int px) { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(px * g.DpiX / 96.0); }
 
     /// <summary>Holt einen Auftrag aus dem Aufrufordner und holt das Fenster bei Bedarf nach vorn.</summary>
     private void AufrufLesen(string pfad)
@@ -449,7 +449,7 @@ internal sealed class Hauptfenster : Form, IHost
         // With a nonzero wParam, returning zero without calling the base handler makes the whole
         // window rectangle the client area. That removes the standard caption and border, and the
         // web page draws its own.
-        if (m.Msg == WM_NCCALCSIZE && m.WParam != 0)
+        if (m.Msg == WM_NCCALCSIZE && m.WParam != IntPtr.Zero)
         {
             if (IsZoomed(Handle))
             {
@@ -462,7 +462,7 @@ internal sealed class Hauptfenster : Form, IHost
                 r.l += seiten; r.r -= seiten; r.o += hoehe; r.u -= hoehe;
                 Marshal.StructureToPtr(r, m.LParam, false);
             }
-            m.Result = nint.Zero;
+            m.Result = IntPtr.Zero;
             return;
         }
         base.WndProc(ref m);
@@ -722,7 +722,7 @@ internal sealed class Hauptfenster : Form, IHost
         {
             // Invoke is used because the service calls this from other threads. It counts as
             // visible only once the page has reported "bereit".
-            try { return Invoke(() => Visible && WindowState != FormWindowState.Minimized && bereit); }
+            try { return (bool)Invoke(() => Visible && WindowState != FormWindowState.Minimized && bereit); }
             catch { return false; }
         }
     }
@@ -735,7 +735,7 @@ internal sealed class Hauptfenster : Form, IHost
 
     public string[]? DateienWaehlen(string filter, bool mehrere)
     {
-        return Invoke(() =>
+        return (string[]?)Invoke(() =>
         {
             using var d = new OpenFileDialog
             {
@@ -749,7 +749,7 @@ internal sealed class Hauptfenster : Form, IHost
 
     public string? DateiSpeichern(string filter, string name)
     {
-        return Invoke(() =>
+        return (string?)Invoke(() =>
         {
             using var d = new SaveFileDialog { Filter = filter, FileName = name, OverwritePrompt = true, AddExtension = true };
             // Berichte landen standardmäßig in den Dokumenten.
@@ -760,15 +760,14 @@ internal sealed class Hauptfenster : Form, IHost
 
     public string? OrdnerWaehlen(string vorschlag)
     {
-        return Invoke(() =>
+        return (string?)Invoke(() =>
         {
             using var d = new FolderBrowserDialog
             {
-                UseDescriptionForTitle = true,
                 Description = "TorvaTra",
                 ShowNewFolderButton = true
             };
-            try { if (vorschlag != "" && Directory.Exists(vorschlag)) d.InitialDirectory = vorschlag; } catch { }
+            try { if (vorschlag != "" && Directory.Exists(vorschlag)) d.SelectedPath = vorschlag; } catch { }
             return d.ShowDialog(this) == DialogResult.OK ? d.SelectedPath : null;
         });
     }
