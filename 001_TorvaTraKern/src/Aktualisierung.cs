@@ -74,7 +74,9 @@ public sealed class Aktualisierung
     {
         try
         {
-            Process.Start(new ProcessStartInfo(datei) { UseShellExecute = true });
+            // Off Windows (Mono) the downloaded setup carries no execute bit, so the shell runs it.
+            Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo(datei) { UseShellExecute = true }
+                : new ProcessStartInfo("/bin/sh", "\"" + datei + "\"") { UseShellExecute = false });
             return (true, null);
         }
         catch (Exception e) { return (false, "Das Update ließ sich nicht starten: " + e.Message); }
