@@ -327,7 +327,7 @@ public sealed partial class Dienst
                         foreach (var pf in (d["p"] as JsonArray ?? []).OfType<JsonObject>()) pf["an"] = an;
                         continue;
                     }
-                    foreach (var pf in (d["p"] as JsonArray ?? []).OfType<JsonObject>().Where(x => (string?)x["a"] == postfach)) pf["an"] = an;
+                    foreach (var pf in (d["p"] as JsonArray ?? []).OfType<JsonObject>().Where(x => (string?)x["n"] == postfach)) pf["an"] = an;
                     // Turning a single mailbox on also turns its domain on, so an enabled mailbox
                     // never sits under a disabled domain. Turning a mailbox off leaves the domain
                     // as it is.
@@ -433,10 +433,10 @@ public sealed partial class Dienst
                     if (csv) zeilen.Append(IpListeTx(En ? "Entry" : "Eintrag", En ? "Type" : "Art", En ? "List" : "Liste", En ? "Added" : "Eingetragen", En ? "Reason / note" : "Grund / Vermerk", En ? "Source" : "Quelle")).Append("\r\n");
                     else zeilen.Append("# TorvaTra – Blacklist " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "\r\n");
 
-                    // Server entries may start with '!'. That marker is stripped so they line up
-                    // with the own list. The merged set has no duplicates and is sorted, so every
+                    // Server entries may start with '!'. That marker is stripped and bare domains get
+                    // their '@', so they line up with the own list. The merged set has no duplicates and is sorted, so every
                     // entry is written and counted once.
-                    foreach (var eintrag in eingetragen.Select(e => e.StartsWith('!') ? e[1..] : e).Union(eigene).Distinct().OrderBy(x => x).ToList())
+                    foreach (var eintrag in eingetragen.Select(e => e.StartsWith('!') ? e[1..] : e).Select(e => e.Contains('@') ? e : "@" + e).Union(eigene).Distinct().OrderBy(x => x).ToList())
                     {
                         anzahl++;
                         if (!csv) { zeilen.Append(eintrag).Append("\r\n"); continue; }
@@ -501,9 +501,9 @@ public sealed partial class Dienst
                 // Hilfen.Ordner is used so the target folder exists before files are written into
                 // it.
                 var voll = Hilfen.Ordner(Path.Combine(Arbeitsordner, "server"));
-                foreach (var eintrag in typeof(Dienst).Assembly.GetManifestResourceNames().Where(n => n.StartsWith("server.")))
+                foreach (var eintrag in typeof(Dienst).Assembly.GetManifestResourceNames().Where(n => n.StartsWith("server/")))
                 {
-                    // The resource names start with "server." (7 characters). Cutting that prefix
+                    // The resource names start with "server/" (7 characters). Cutting that prefix
                     // leaves the file name used in the folder.
                     string name = eintrag[7..];
                     string ziel = Path.Combine(voll, name);

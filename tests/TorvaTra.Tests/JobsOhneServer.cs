@@ -109,4 +109,15 @@ public class JobsOhneServer
         var r = await p.Rufen("freigeben", new { text = "x.example" });
         Assert.Equal("Unblocked", (string?)r!["titel"]);
     }
+
+    [Fact]
+    public async Task ServerDateien_legt_die_Dateien_fuer_den_Server_ab()
+    {
+        using var p = new Profil();
+        var ordner = (string?)await p.Rufen("serverDateien");
+        Assert.Equal(Path.Combine(p.Ordner, "server"), ordner);
+        Assert.Contains("SKRIPT_VERSION=\"1.4.2\"", File.ReadAllText(Path.Combine(ordner!, "spam-blacklist")));
+        Assert.True(File.Exists(Path.Combine(ordner!, "spam-blacklist.en.sed")));
+        Assert.Equal(ordner, Assert.Single(p.Host.Geoeffnet));
+    }
 }

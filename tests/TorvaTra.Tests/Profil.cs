@@ -80,6 +80,22 @@ sealed class Profil : IDisposable
 
     public List<string> Liste() => Dienst.EigeneListe();
 
+    /// <summary>The test hosts' folder (tests/host.sh).</summary>
+    public static readonly string Testhost = Environment.GetEnvironmentVariable("TORVATRA_TEST_HOST") ?? "/tmp/torvatra-host";
+
+    /// <summary>
+    /// Connects the profile with the test host as its user does: a new key, its public part
+    /// listed for root there, the connection saved and, unless told otherwise, the script installed.
+    /// </summary>
+    public async Task<string> MitServer(bool einspielen = true)
+    {
+        var k = (await Rufen("schluesselErzeugen"))!;
+        File.AppendAllText(Path.Combine(Testhost, "ssh", "authorized_keys"), (string)k["oeffentlich"]! + "\n");
+        await Rufen("verbindungSpeichern", new { host = "127.0.0.1", port = 47822, user = "root", authMode = "key", keyFile = (string)k["privat"]! });
+        if (einspielen) await Rufen("skriptEinspielen");
+        return (string)k["privat"]!;
+    }
+
     public void Dispose()
     {
         Dienst.Ende();
