@@ -2,7 +2,9 @@
 # Startet die Testhosts für die Tests und zum Ausprobieren (README):
 #   Lizenz- und Update-Server (stubs/lizenzserver.py) auf 127.0.0.1:47810, Ordner $H/lizenz;
 #   dieser Rechner als Mailserver: Debians openssh-server auf 127.0.0.1:47822 (root, Schlüssel in
-#   $H/ssh/authorized_keys), Postfix "local only", python3, Postfächer unter /var/qmail/mailnames.
+#   $H/ssh/authorized_keys), Postfix "local only", python3, Postfächer unter /var/qmail/mailnames;
+#   Debians dovecot-imapd auf 127.0.0.1:47843 (ohne TLS), Benutzer pruefer@kunde.test / geheim123,
+#   Maildir unter $H/imap/pruefer@kunde.test mit Papierkorb (Trash).
 # Installiert, was fehlt (apt-get), und setzt den Stand des Mailservers für die Tests zurück.
 # H ist TORVATRA_TEST_HOST oder /tmp/torvatra-host.
 set -euo pipefail
@@ -16,6 +18,7 @@ fehlt=()
 [ -x /usr/sbin/sshd ] || fehlt+=(openssh-server)
 command -v postmap >/dev/null || fehlt+=(postfix)
 command -v python3 >/dev/null || fehlt+=(python3)
+[ -x /usr/sbin/dovecot ] || fehlt+=(dovecot-imapd)
 if [ ${#fehlt[@]} -gt 0 ]; then
   echo "postfix postfix/main_mailer_type select Local only" | debconf-set-selections
   echo "postfix postfix/mailname string mail.torvatra.test" | debconf-set-selections
@@ -50,7 +53,55 @@ if [ -f "$H/ssh/sshd.pid" ]; then kill "$(cat "$H/ssh/sshd.pid")" 2>/dev/null ||
 /usr/sbin/sshd -f "$H/ssh/sshd_config"
 warten 47822
 
+# IMAP: eine eigene Dovecot-Instanz mit eigener Konfiguration.
+mkdir -p "$H/imap"
+echo "pruefer@kunde.test:{PLAIN}geheim123" > "$H/imap/passwd"
+cat > "$H/imap/dovecot.conf" <<EOF
+protocols = imap
+listen = 127.0.0.1
+base_dir = $H/imap/run
+state_dir = $H/imap/state
+log_path = $H/imap/dovecot.log
+ssl = no
+disable_plaintext_auth = no
+auth_mechanisms = plain login
+first_valid_uid = 1
+mail_location = maildir:~/Maildir
+passdb {
+  driver = passwd-file
+  args = scheme=PLAIN username_format=%u $H/imap/passwd
+}
+userdb {
+  driver = static
+  args = uid=mail gid=mail home=$H/imap/%u
+}
+service imap-login {
+  inet_listener imap {
+    address = 127.0.0.1
+    port = 47843
+  }
+  inet_listener imaps {
+    port = 0
+  }
+}
+namespace inbox {
+  inbox = yes
+  separator = /
+  mailbox Trash {
+    special_use = \Trash
+    auto = subscribe
+  }
+}
+EOF
+rm -rf "$H/imap/pruefer@kunde.test"
+mkdir -p "$H/imap/pruefer@kunde.test/Maildir/cur" "$H/imap/pruefer@kunde.test/Maildir/new" "$H/imap/pruefer@kunde.test/Maildir/tmp" "$H/imap/run" "$H/imap/state"
+chown -R mail:mail "$H/imap/pruefer@kunde.test"
+dovecot -c "$H/imap/dovecot.conf" stop 2>/dev/null || true
+for _ in $(seq 50); do [ -f "$H/imap/run/master.pid" ] || break; sleep 0.1; done
+dovecot -c "$H/imap/dovecot.conf"
+warten 47843
+
 pkill -f "stubs/lizenzserver.py 47810" 2>/dev/null || true
 nohup python3 stubs/lizenzserver.py 47810 "$H/lizenz" >"$H/lizenz.log" 2>&1 &
 warten 47810
-echo "Testhosts laufen (Lizenzserver 47810, SSH 47822)."
+echo "Testhosts laufen (Lizenzserver 47810, SSH 47822, IMAP 47843)."
