@@ -4,7 +4,8 @@
 #   dieser Rechner als Mailserver: Debians openssh-server auf 127.0.0.1:47822 (root, Schlüssel in
 #   $H/ssh/authorized_keys), Postfix "local only", python3, Postfächer unter /var/qmail/mailnames;
 #   Debians dovecot-imapd auf 127.0.0.1:47843 (ohne TLS), Benutzer pruefer@kunde.test / geheim123,
-#   Maildir unter $H/imap/pruefer@kunde.test mit Papierkorb (Trash).
+#   Maildir unter $H/imap/pruefer@kunde.test mit Papierkorb (Trash);
+#   Nextcloud mit dem Mail Guard (stubs/mailguard.py) auf 127.0.0.1:47850, Zustand $H/mailguard/zustand.json.
 # Installiert, was fehlt (apt-get), und setzt den Stand des Mailservers für die Tests zurück.
 # H ist TORVATRA_TEST_HOST oder /tmp/torvatra-host.
 set -euo pipefail
@@ -33,7 +34,7 @@ rm -f /etc/postfix/*_lanvedor* /var/log/spam-blacklist.log*
 for pf in kunde.test/info kunde.test/chef shop.kunde.test/verkauf; do
   mkdir -p "/var/qmail/mailnames/$pf/Maildir/cur" "/var/qmail/mailnames/$pf/Maildir/new" "/var/qmail/mailnames/$pf/Maildir/tmp"
 done
-postfix status >/dev/null 2>&1 || postfix start >/dev/null 2>&1
+postfix status >/dev/null 2>&1 || postfix start </dev/null >/dev/null 2>&1
 
 [ -f "$H/ssh/host_ed25519" ] || ssh-keygen -q -t ed25519 -N "" -f "$H/ssh/host_ed25519"
 : > "$H/ssh/authorized_keys"
@@ -50,7 +51,7 @@ StrictModes no
 UsePAM no
 EOF
 if [ -f "$H/ssh/sshd.pid" ]; then kill "$(cat "$H/ssh/sshd.pid")" 2>/dev/null || true; sleep 0.5; fi
-/usr/sbin/sshd -f "$H/ssh/sshd_config"
+/usr/sbin/sshd -f "$H/ssh/sshd_config" </dev/null >/dev/null 2>&1
 warten 47822
 
 # IMAP: eine eigene Dovecot-Instanz mit eigener Konfiguration.
@@ -98,10 +99,16 @@ mkdir -p "$H/imap/pruefer@kunde.test/Maildir/cur" "$H/imap/pruefer@kunde.test/Ma
 chown -R mail:mail "$H/imap/pruefer@kunde.test"
 dovecot -c "$H/imap/dovecot.conf" stop 2>/dev/null || true
 for _ in $(seq 50); do [ -f "$H/imap/run/master.pid" ] || break; sleep 0.1; done
-dovecot -c "$H/imap/dovecot.conf"
+dovecot -c "$H/imap/dovecot.conf" </dev/null >/dev/null 2>&1
 warten 47843
 
+pkill -f "stubs/mailguard.py 47850" 2>/dev/null || true
+mkdir -p "$H/mailguard"
+echo '{"benutzer": "tester", "app": true, "passwoerter": [], "sperrliste": []}' > "$H/mailguard/zustand.json"
+nohup python3 stubs/mailguard.py 47850 "$H/mailguard/zustand.json" </dev/null >"$H/mailguard.log" 2>&1 &
+warten 47850
+
 pkill -f "stubs/lizenzserver.py 47810" 2>/dev/null || true
-nohup python3 stubs/lizenzserver.py 47810 "$H/lizenz" >"$H/lizenz.log" 2>&1 &
+nohup python3 stubs/lizenzserver.py 47810 "$H/lizenz" </dev/null >"$H/lizenz.log" 2>&1 &
 warten 47810
-echo "Testhosts laufen (Lizenzserver 47810, SSH 47822, IMAP 47843)."
+echo "Testhosts laufen (Lizenzserver 47810, SSH 47822, IMAP 47843, Mail Guard 47850)."

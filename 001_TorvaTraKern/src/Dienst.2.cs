@@ -294,7 +294,7 @@ public sealed partial class Dienst
                     var e = Adressen.Saeubern(v?.ToString());
                     if (e == null) continue;
                     var d = (Adressen.DomainVon(e) ?? "").TrimStart('@');
-                    if (eigene.Contains(d)) { Log((En ? "LANVEDOR Mail: own domain skipped: " : "LANVEDOR Mail: eigene Domain übersprungen: ") + e); continue; }
+                    if (Adressen.IstEigen(e, eigene)) { Log((En ? "LANVEDOR Mail: own domain skipped: " : "LANVEDOR Mail: eigene Domain übersprungen: ") + e); continue; }
 
                     // Only whole-domain entries starting with @ are refused for large providers;
                     // single addresses at such providers still pass.

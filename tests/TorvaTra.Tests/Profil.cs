@@ -16,14 +16,22 @@ sealed class TestHost : IHost
     public string[]? Dateien;
     public string? Ordner, Speichern;
 
-    public void Oeffnen(string ziel) => Geoeffnet.Add(ziel);
+    /// <summary>Opens loopback web addresses like a browser does (the Nextcloud sign-in).</summary>
+    public bool Browser = true;
+    private static readonly HttpClient Netz = new();
+
+    public void Oeffnen(string ziel)
+    {
+        Geoeffnet.Add(ziel);
+        if (Browser && ziel.StartsWith("http://127.0.0.1:")) _ = Netz.GetAsync(ziel);
+    }
     public void Autostart(bool an) => AutostartAn = an;
     public bool AutostartAn { get; private set; }
     public string[] DateienWaehlen(string filter, bool mehrere) => Dateien!;
     public string OrdnerWaehlen(string vorschlag) => Ordner!;
     public string DateiSpeichern(string filter, string name) => Speichern!;
     public string Exe => "";
-    public void Hinweis(string titel, string text, bool ok) => Hinweise.Add((titel, text, ok));
+    public void Hinweis(string titel, string text, bool ok) { lock (Hinweise) Hinweise.Add((titel, text, ok)); }
     public bool Sichtbar => true;
     public void Zustand() { }
 }
