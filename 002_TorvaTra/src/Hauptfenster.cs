@@ -647,7 +647,9 @@ internal sealed class Hauptfenster : Form, IHost
 
     public void Oeffnen(string ziel)
     {
-        try { Process.Start(new ProcessStartInfo(ziel) { UseShellExecute = true }); } catch { }
+        // Mono's shell execute opens nothing on Linux; xdg-open does it there.
+        try { Process.Start(new ProcessStartInfo(ziel) { UseShellExecute = true }); }
+        catch { try { Process.Start("xdg-open", "\"" + ziel + "\""); } catch { } }
     }
 
     public void Autostart(bool an)
