@@ -51,6 +51,7 @@ public class BerichtJobs
         await p.MitServer();
         await p.Rufen("einstellung", new { s = "berichtDmarc", w = "dmarc@kunde.test" });
         await p.Rufen("einstellung", new { s = "berichtDomains", w = "kunde.test" });
+        await p.Rufen("sperren", new { text = "bericht1.example" });
         Maillog();
         try
         {
