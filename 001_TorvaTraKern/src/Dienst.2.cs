@@ -417,8 +417,7 @@ public sealed partial class Dienst
             bool verschickt = false;
             if (senden)
             {
-                var mailHtml = Bericht.Html(daten, "hell", K.Text("sprache", "de"));   // in der Mail: immer hell
-                await Task.Run(() => Bericht.Senden(K, mailHtml));
+                await Task.Run(() => BerichtSenden(daten));
                 verschickt = true;
                 // The last-sent date is stored only after Senden returned without an exception.
                 K.Setzen("berichtZuletzt", DateTime.Now.ToString("yyyy-MM-dd"));

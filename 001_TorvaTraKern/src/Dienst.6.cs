@@ -11,7 +11,7 @@ public sealed partial class Dienst
         public cr(Dienst un, CancellationToken t) { this.un = un; this.t = t; }
     }
 
-    /// <summary>Einen gespeicherten Bericht verschicken, in der Mail-Form von BerichtErstellen.</summary>
+    /// <summary>Einen Bericht verschicken, neu erstellt oder gespeichert.</summary>
     void BerichtSenden(System.Text.Json.Nodes.JsonObject daten)
-        => Bericht.Senden(K, Bericht.Html(daten, "hell", K.Text("sprache", "de")));
+        => Bericht.Senden(K, Bericht.Html(daten, "hell", K.Text("sprache", "de")));   // in der Mail: immer hell
 }
