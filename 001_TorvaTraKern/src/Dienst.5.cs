@@ -274,7 +274,7 @@ public sealed partial class Dienst
 
             case "schluesselErzeugen":
             {
-                var (privat, oeffentlich) = await Task.Run(() => Server.SchluesselErzeugen(Path.Combine(Hilfen.Daten, "schluessel")));
+                var (privat, oeffentlich) = await Task.Run(() => Server.SchluesselErzeugen(Hilfen.Daten));
                 K.Mehrere(new Dictionary<string, JsonNode?>
                 {
                     ["keyFile"] = privat,
