@@ -22,6 +22,8 @@ public class ServerJobs
         Assert.StartsWith("ssh-ed25519 ", (string?)zeigen["oeffentlich"]);
         Assert.Contains((string)zeigen["oeffentlich"]!, (string?)zeigen["befehl"]);
         Assert.Equal(privat, (string?)zeigen["privat"]);
+        await p.Rufen("ordnerOeffnen", new { art = "schluessel" });
+        Assert.Equal(Path.GetDirectoryName(privat), p.Host.Geoeffnet.Last());
 
         await p.Rufen("verbindungTesten");
         var stand = (await p.Rufen("skriptStand"))!;
@@ -100,8 +102,8 @@ public class ServerJobs
     {
         using var p = new Profil();
         await p.MitServer();
-        var dazu = await p.Rufen("whiteDazu", new { text = "198.51.100.7, 198.51.100.0/24" });
-        Assert.Equal(new[] { "198.51.100.7", "198.51.100.0/24" }, Namen(dazu));
+        var dazu = await p.Rufen("whiteDazu", new { text = "198.51.100.7, 198.51.100.0/24, 999.1.1.1" });
+        Assert.Equal(new[] { "198.51.100.7", "198.51.100.0/24", "999.1.1.1" }, Namen(dazu));
         Assert.Equal(new[] { "198.51.100.0/24", "198.51.100.7" }, Namen((await p.Rufen("whitelist"))!["liste"]));
         await p.Rufen("whiteWeg", new { liste = new[] { "198.51.100.7" } });
         Assert.Equal(new[] { "198.51.100.0/24" }, Namen((await p.Rufen("whitelist"))!["liste"]));
