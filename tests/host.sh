@@ -5,7 +5,8 @@
 #   $H/ssh/authorized_keys), Postfix "local only", python3, Postfächer unter /var/qmail/mailnames;
 #   Debians dovecot-imapd auf 127.0.0.1:47843 (ohne TLS), Benutzer pruefer@kunde.test / geheim123,
 #   Maildir unter $H/imap/pruefer@kunde.test mit Papierkorb (Trash);
-#   Nextcloud mit dem Mail Guard (stubs/mailguard.py) auf 127.0.0.1:47850, Zustand $H/mailguard/zustand.json.
+#   Nextcloud mit dem Mail Guard (stubs/mailguard.py) auf 127.0.0.1:47850, Zustand $H/mailguard/zustand.json;
+#   DNS der Testdomains: Debians dnsmasq-base auf 127.0.0.1:47853 (nur TXT), dig fragt es über /root/.digrc.
 # Installiert, was fehlt (apt-get), und setzt den Stand des Mailservers für die Tests zurück.
 # H ist TORVATRA_TEST_HOST oder /tmp/torvatra-host.
 set -euo pipefail
@@ -20,6 +21,8 @@ fehlt=()
 command -v postmap >/dev/null || fehlt+=(postfix)
 command -v python3 >/dev/null || fehlt+=(python3)
 [ -x /usr/sbin/dovecot ] || fehlt+=(dovecot-imapd)
+command -v dnsmasq >/dev/null || fehlt+=(dnsmasq-base)
+command -v dig >/dev/null || fehlt+=(bind9-dnsutils)
 if [ ${#fehlt[@]} -gt 0 ]; then
   echo "postfix postfix/main_mailer_type select Local only" | debconf-set-selections
   echo "postfix postfix/mailname string mail.torvatra.test" | debconf-set-selections
@@ -34,7 +37,8 @@ rm -f /etc/postfix/*_lanvedor* /var/log/spam-blacklist.log*
 for pf in kunde.test/info kunde.test/chef shop.kunde.test/verkauf; do
   mkdir -p "/var/qmail/mailnames/$pf/Maildir/cur" "/var/qmail/mailnames/$pf/Maildir/new" "/var/qmail/mailnames/$pf/Maildir/tmp"
 done
-postfix status >/dev/null 2>&1 || postfix start </dev/null >/dev/null 2>&1
+postconf -e maillog_file=/var/log/maillog
+{ postfix status && postfix reload || postfix start; } </dev/null >/dev/null 2>&1
 
 [ -f "$H/ssh/host_ed25519" ] || ssh-keygen -q -t ed25519 -N "" -f "$H/ssh/host_ed25519"
 : > "$H/ssh/authorized_keys"
@@ -108,7 +112,14 @@ echo '{"benutzer": "tester", "app": true, "passwoerter": [], "sperrliste": []}' 
 nohup python3 stubs/mailguard.py 47850 "$H/mailguard/zustand.json" </dev/null >"$H/mailguard.log" 2>&1 &
 warten 47850
 
+# DNS: TXT-Einträge der Testdomains, ohne Upstream und hosts-Datei; resolv.conf bleibt.
+[ -f "$H/dns.pid" ] && kill "$(cat "$H/dns.pid")" 2>/dev/null || true
+dnsmasq --port=47853 --listen-address=127.0.0.1 --bind-interfaces --no-resolv --no-hosts --pid-file="$H/dns.pid" \
+  --txt-record=kunde.test,"v=spf1 mx -all" --txt-record=_dmarc.kunde.test,"v=DMARC1; p=quarantine" \
+  --txt-record=default._domainkey.kunde.test,"v=DKIM1; k=rsa; p=$(head -c 96 /dev/urandom | base64 -w0)"
+echo "@127.0.0.1 -p 47853" > /root/.digrc
+
 pkill -f "stubs/lizenzserver.py 47810" 2>/dev/null || true
 nohup python3 stubs/lizenzserver.py 47810 "$H/lizenz" </dev/null >"$H/lizenz.log" 2>&1 &
 warten 47810
-echo "Testhosts laufen (Lizenzserver 47810, SSH 47822, IMAP 47843, Mail Guard 47850)."
+echo "Testhosts laufen (Lizenzserver 47810, SSH 47822, IMAP 47843, Mail Guard 47850, DNS 47853)."
