@@ -364,7 +364,7 @@ internal sealed class Hauptfenster : Form, IHost
             // the page can match the reply. Every other method goes to the service on the thread
             // pool.
             antwort = Fenster(art = m[8..], p);
-            Senden(System.Text.Json.JsonSerializer.Serialize(new { e = id, ok = true, d = antwort }));
+            Senden(System.Text.Json.JsonSerializer.Serialize(new { id, ok = true, r = antwort }));
         }
         else _ = Task.Run(async () => { var a = await dienst.Aufruf(roh); Senden(a); });
     }
