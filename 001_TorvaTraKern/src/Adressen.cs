@@ -25,6 +25,10 @@ public static class Adressen
     private static readonly Regex SrsInText = new(
         @"SRS[01]=[^\s<>,;]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // An SRS address as a whole, else a plain address: AdrRe alone stops at the '=' and would
+    // take the forwarder's part.
+    private static readonly Regex SrsOderAdrRe = new(
+        SrsInText + "|" + AdrRe, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// Anbieter, bei denen eine DOMAIN-Sperre den GANZEN Anbieter träfe.
@@ -130,7 +134,7 @@ public static class Adressen
                 var roh = msg.Headers[h] ?? "";
                 if (string.IsNullOrEmpty(roh)) continue;
                 if (InternetAddressList.TryParse(roh, out var l)) ij(l);
-                else foreach (Match m in AdrRe.Matches(roh))
+                else foreach (Match m in SrsOderAdrRe.Matches(roh))
                     kandidaten.Add(m.Value.ToLowerInvariant());
             }
         }
@@ -166,7 +170,7 @@ public static class Adressen
             var ganz0 = File.ReadAllText(pfad, Encoding.UTF8);
             // Take counts chars, not bytes, so the limit holds for any encoding of the read text.
             var voll = new string(ganz0.Take(8000).ToArray());
-            foreach (Match m in AdrRe.Matches(voll))
+            foreach (Match m in SrsOderAdrRe.Matches(voll))
             {
                 var (v, _) = SrsAufloesen(m.Value.ToLowerInvariant());
                 // SRS is resolved here too, so a forwarded own-domain wrapper does not hide the

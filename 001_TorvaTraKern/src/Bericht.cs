@@ -89,9 +89,10 @@ public static class Bericht
         if (daten == null || (int?)daten["schema"] != 1)
             throw new ServerFehler("Die Antwort des Mailservers ist ungültig.");
 
-        // Postfächer und Subdomain-Kennung je Domain: das Werkzeug kennt die eigenen Domains
+        // Postfächer und Subdomain-Kennung je Domain: das Werkzeug kennt die eigenen Domains;
+        // steht eine Domain doppelt in der Liste, gilt ihr erster Eintrag
         var domains = (k.Knoten("serverDomains") is JsonArray ds ? ds : new JsonArray())
-            .OfType<JsonObject>()
+            .OfType<JsonObject>().GroupBy(x => (string)x["d"]! ?? "").Select(g => g.First())
             .ToDictionary(x => (string)x["d"]! ?? "", x => ((x["p"] as JsonArray)?.Count ?? 0, (bool?)x["sub"] == true));
         // Mailbox count and subdomain flag are only known locally, so they are merged into the
         // server's DNS rows by exact domain name. Rows with an unknown domain stay as they are.

@@ -152,7 +152,7 @@ public sealed partial class Dienst
                 zeilen.AddRange((await MailGuardAbgleichen(false)).meldungen);
                 if (AnzahlPostfaecher > 0)
                 {
-                    (var spam, bool pruefte, _) = await PostfaecherAufraeumen();
+                    (var spam, bool pruefte, _, _) = await PostfaecherAufraeumen();
                     zeilen.AddRange(spam);
                     ok = pruefte;
                 }

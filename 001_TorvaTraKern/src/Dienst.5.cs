@@ -440,10 +440,11 @@ public sealed partial class Dienst
                     {
                         anzahl++;
                         if (!csv) { zeilen.Append(eintrag).Append("\r\n"); continue; }
-                        // Server lookups use the form without a leading '@'. The own list and the
-                        // local info are looked up with the entry exactly as written.
+                        // Server lookups use the form without a leading '@', with or without the
+                        // server's '!'. The own list and the local info are looked up with the
+                        // entry exactly as written.
                         var klein = eintrag.TrimStart('@');
-                        bool aufServer = eingetragen.Contains(klein), bei = eigene.Contains(eintrag);
+                        bool aufServer = eingetragen.Contains(klein) || eingetragen.Contains("!" + klein), bei = eigene.Contains(eintrag);
                         var info = vorgemerkt?[eintrag] as JsonObject;
                         // The date from the server wins. The locally remembered date is used only
                         // when the server has none, and the field stays empty when neither exists.
@@ -562,7 +563,7 @@ public sealed partial class Dienst
             {
                 var ips = Tx(p, "text").Split('\n', ',', ';', ' ').Select(z => z.Trim()).Where(z => z != "").ToList();
                 if (ips.Count == 0) throw new Exception(En ? "Please enter IP addresses or networks, e.g. 203.0.113.5 or 203.0.113.0/24." : "Bitte IP-Adressen oder Netze eintragen, z. B. 203.0.113.5 oder 203.0.113.0/24.");
-                await Task.Run(() => new Server(K).WhiteDazu(ips));
+                ips = (await Task.Run(() => new Server(K).WhiteDazu(ips))).Eintraege;
                 Log((En ? "Whitelist added: " : "Whitelist dazu: ") + string.Join(", ", ips));
                 return ips;
             }
@@ -570,7 +571,7 @@ public sealed partial class Dienst
             case "whiteWeg":
             {
                 var ips = L(p, "liste");
-                await Task.Run(() => new Server(K).WhiteWeg(ips));
+                ips = (await Task.Run(() => new Server(K).WhiteWeg(ips))).Eintraege;
                 Log((En ? "Whitelist removed: " : "Whitelist entfernt: ") + string.Join(", ", ips));
                 return ips;
             }

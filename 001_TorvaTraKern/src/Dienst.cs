@@ -199,10 +199,10 @@ public string VonLanvedorMail => Path.Combine(Hilfen.Daten, "von-lanvedor-mail")
         // reachable before the data is merged.
         ServerStand(true);
 
-        // Assumes each domain name appears once in the stored list; ToDictionary throws on
-        // duplicate keys.
+        // A domain that stands twice in the stored list keeps its first entry; the new list
+        // below holds each domain once.
         var alt = K.Knoten("serverDomains") is JsonArray aAlt
-            ? aAlt.OfType<JsonObject>().ToDictionary(x => (string?)x["d"] ?? "", x => x)
+            ? aAlt.OfType<JsonObject>().GroupBy(x => (string?)x["d"] ?? "").ToDictionary(g => g.Key, g => g.First())
             : new Dictionary<string, JsonObject>();
 
         var feld = new JsonArray();

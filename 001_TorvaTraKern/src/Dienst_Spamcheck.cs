@@ -6,7 +6,7 @@ namespace TorvaTra.Kern;
 public sealed partial class Dienst
 {
     /// Postfächer aufräumen.
-    private async Task<(List<string> meldungen, bool ok, int treffer)> PostfaecherAufraeumen(
+    private async Task<(List<string> meldungen, bool ok, int treffer, int verschoben)> PostfaecherAufraeumen(
         CancellationToken abbruch = default)
     {
         var konten = Konten().OfType<JsonObject>().ToList();
@@ -24,7 +24,7 @@ public sealed partial class Dienst
         // Both sources are counted together: a setup with only server mailboxes still runs.
         if (konten.Count + serverPf.Count == 0)
         {
-            return (new List<string> { En ? "No mailbox entered." : "Es ist kein Postfach eingetragen." }, true, 0);
+            return (new List<string> { En ? "No mailbox entered." : "Es ist kein Postfach eingetragen." }, true, 0, 0);
         }
 
         var (liste, _) = Gesamt();
@@ -33,7 +33,7 @@ public sealed partial class Dienst
             return (new List<string>
             {
                 En ? "The block list is empty, nothing to search." : "Die Sperrliste ist leer, es gibt nichts zu suchen.",
-            }, true, 0);
+            }, true, 0, 0);
         }
 
         var start = DateTime.UtcNow;
@@ -168,7 +168,7 @@ public sealed partial class Dienst
         meldungen.AddRange(fehler.Take(3).Select(f => f.Length > 120 ? f[..120] : f));
         Melden("zustand", ZustandDaten());
         // ok is false as soon as any single mailbox failed, even if the others succeeded.
-        return (meldungen, fehler.Count == 0, alle.Count);
+        return (meldungen, fehler.Count == 0, alle.Count, verschoben);
     }
 
     // ─── Alle Treffer CSV (nur Postfächer) ───
@@ -212,7 +212,7 @@ public sealed partial class Dienst
             }
             List<string> meldungen;
             bool ok;
-            int gefunden;
+            int gefunden, verschoben;
             // Checked after the sync so that mailboxes it may have added are counted.
             if (AnzahlPostfaecher == 0)
             {
@@ -225,7 +225,7 @@ public sealed partial class Dienst
             checkAbbruch = new CancellationTokenSource();
             try
             {
-                (meldungen, ok, gefunden) = await PostfaecherAufraeumen(checkAbbruch.Token);
+                (meldungen, ok, gefunden, verschoben) = await PostfaecherAufraeumen(checkAbbruch.Token);
             }
             catch (OperationCanceledException)
             {
@@ -240,13 +240,13 @@ public sealed partial class Dienst
             {
                 FehlerLog("Postfächer", e.ToString());
                 meldungen = new List<string> { e.Message };
-                gefunden = 0;
+                gefunden = verschoben = 0;
                 ok = false;
             }
             Verlauf.Dazu(new JsonObject
             {
                 ["art"] = vonHand ? "check" : "auto", ["mails"] = gefunden, ["domains"] = 0,
-                ["verschoben"] = gefunden, ["offen"] = 0, ["liste"] = "–", ["dauer"] = 0,
+                ["verschoben"] = verschoben, ["offen"] = 0, ["liste"] = "–", ["dauer"] = 0,
             });
             Melden("verlauf", null);
             // Automatic runs show no result dialog when the "meldungNachLauf" switch is off; the

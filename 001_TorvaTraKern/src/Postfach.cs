@@ -175,10 +175,11 @@ public static class Postfach
                     abbruch.ThrowIfCancellationRequested();
                     IList<IMessageSummary> kopfzeilen;
                     // Bricht der Aufrufer ab (Zeitbegrenzung), reißt die Verbindung –
-                    // dann melden statt still mit dem Lauf-Stand weitermachen.
+                    // dann melden statt still mit dem Lauf-Stand weitermachen; ebenso bei
+                    // einem anderen Fehler, statt den Rest des Ordners zu übergehen.
                     try { kopfzeilen = f.Fetch(von, Math.Min(von + 499, gesamt - 1), MessageSummaryItems.Envelope | MessageSummaryItems.UniqueId, abbruch); }
                     catch (OperationCanceledException) { throw; }
-                    catch { break; }
+                    catch (Exception e) { throw new PostfachFehler($"{f.FullName}: ab Mail {von + 1} nicht lesbar ({e.Message})"); }
                     foreach (var m in kopfzeilen)
                     {
                         var abs = m.Envelope?.From?.ToString() ?? "";

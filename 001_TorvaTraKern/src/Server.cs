@@ -335,13 +335,13 @@ public sealed class Server
 
     public (List<string> Eintraege, string Bericht) WhiteDazu(IEnumerable<string> l)
     {
-        var saubere = l.Select(x => x.Trim()).Where(x => x != "").ToList();
+        var saubere = l.Select(x => x.Trim()).Where(x => Sicher.IsMatch(x)).ToList();
         return (saubere, Skript("white-add \"" + Liste(saubere) + "\"", 120));
     }
 
     public (List<string> Eintraege, string Bericht) WhiteWeg(IEnumerable<string> l)
     {
-        var saubere = l.Select(x => x.Trim()).Where(x => x != "").ToList();
+        var saubere = l.Select(x => x.Trim()).Where(x => Sicher.IsMatch(x)).ToList();
         return (saubere, Skript("white-remove \"" + Liste(saubere) + "\"", 120));
     }
     public string Statistik() => Skript("stats", 90);

@@ -14,8 +14,7 @@ public sealed class Verlauf
     /// </summary>
     private readonly string datei;
     /// <summary>
-    /// Dazu calls Laden while already holding this lock. That works because C# locks are re-entrant
-    /// on the same thread.
+    /// Laden and Dazu share this lock, so an append of this process is never read half written.
     /// </summary>
     private readonly object sperre = new object();
 
@@ -32,8 +31,7 @@ public sealed class Verlauf
             try
             {
                 // A missing file, unreadable content, invalid JSON or a top-level value that is
-                // not an array all give an empty list. The next Dazu then overwrites the file with
-                // just the new entry.
+                // not an array all give an empty list.
                 return (JsonNode.Parse(File.ReadAllText(datei)) as JsonArray) ?? new JsonArray();
             }
             catch
@@ -48,7 +46,11 @@ public sealed class Verlauf
     {
         lock (sperre)
         {
-            var arr = Laden();
+            // Dazu reads the file itself: one that exists but cannot be read now (locked, or
+            // half written by another process) stays as it is, and the new entry is lost.
+            JsonArray arr;
+            try { arr = File.Exists(datei) ? JsonNode.Parse(File.ReadAllText(datei))!.AsArray() : new JsonArray(); }
+            catch { return; }
             // The "yyyy-MM-dd HH:mm:ss" format matters because Monate takes the first seven
             // characters ("2025-03") as the month key. Local time is used.
             if (e["zeit"] is null)

@@ -52,6 +52,8 @@ public class BerichtJobs
         await p.Rufen("einstellung", new { s = "berichtDmarc", w = "dmarc@kunde.test" });
         await p.Rufen("einstellung", new { s = "berichtDomains", w = "kunde.test shop.kunde.test" });
         await p.Rufen("sperren", new { text = "bericht1.example" });
+        // Eine Domain, die doppelt in der Liste des Servers steht, zählt mit ihrem ersten Eintrag.
+        p.Dienst.K.Setzen("serverDomains", JsonNode.Parse("[{\"d\":\"kunde.test\",\"p\":[{\"n\":\"info\"}]},{\"d\":\"kunde.test\"}]"));
         Maillog();
         try
         {
@@ -70,7 +72,7 @@ public class BerichtJobs
             Assert.Equal(File.ReadAllLines("/etc/postfix/sender_access_lanvedor").Count(z => z.Trim() != ""), (int)bl["domains_gesamt"]!);
             Assert.Equal("[[\"spam10.example\",2]]", bl["top"]!.ToJsonString());
             Assert.Equal(2, bl["letzte"]!.AsArray().Count);
-            Assert.Equal("[{\"domain\":\"kunde.test\",\"spf\":true,\"dkim\":true,\"dmarc\":true,\"policy\":\"p=quarantine\"},"
+            Assert.Equal("[{\"domain\":\"kunde.test\",\"spf\":true,\"dkim\":true,\"dmarc\":true,\"policy\":\"p=quarantine\",\"postfaecher\":1,\"sub\":false},"
                 + "{\"domain\":\"shop.kunde.test\",\"spf\":false,\"dkim\":false,\"dmarc\":false,\"policy\":\"\"}]", d["dns"]!.ToJsonString());
             Assert.Equal("{\"eingerichtet\":true,\"heute\":1,\"gesamt\":1}", d["dmarc"]!.ToJsonString());
             Assert.Equal("{\"reports\":1,\"mails\":4,\"ok\":3,\"fail\":1,\"reporter\":[\"google.com\"]}", d["dmarc_xml"]!.ToJsonString());

@@ -79,6 +79,12 @@ public class JobsOhneServer
         Assert.Equal(2, (int)verlauf["eintraege"]![0]!["mails"]!);
         Assert.Equal(1, (int)verlauf["eintraege"]![0]!["domains"]!);
         Assert.Equal(DateTime.Now.ToString("yyyy-MM"), (string?)verlauf["monate"]![0]!["monat"]);
+        // Ist die Datei gerade halb geschrieben, überschreibt der nächste Lauf sie nicht.
+        var datei = Path.Combine(p.Ordner, "verlauf.json");
+        var halb = File.ReadAllText(datei)[..20];
+        File.WriteAllText(datei, halb);
+        p.Dienst.Verlauf.Dazu(new JsonObject { ["art"] = "hand" });
+        Assert.Equal(halb, File.ReadAllText(datei));
     }
 
     [Fact]
@@ -88,12 +94,15 @@ public class JobsOhneServer
         await p.Rufen("verbindungSpeichern", new { ownDomains = "eigene.example" });
         var weiter = p.Eml("srs.eml", "From: SRS0=ab12=XY=spam.example=verkauf@weiterleiter.example\r\n");
         var eigen = p.Eml("eigen.eml", "From: a1b2c3d4e5f6g7h8i9@eigene.example\r\n");
-        var r = (await p.Rufen("emlLesen", new { pfade = new[] { weiter, eigen } }))!.AsArray();
+        // Nur eigene Kopfzeilen: die weitergeleitete Adresse im Kopftext zählt mit ihrer echten Domain.
+        var kopf = p.Eml("kopf.eml", "From: info@eigene.example\r\nReceived: from mx (envelope-from <SRS0=ab12=XY=spam.example=verkauf@weiterleiter.example>)\r\n");
+        var r = (await p.Rufen("emlLesen", new { pfade = new[] { weiter, eigen, kopf } }))!.AsArray();
         Assert.Equal("verkauf@spam.example", (string?)r[0]!["absender"]);
         Assert.Equal("@spam.example", (string?)r[0]!["domain"]);
         Assert.Contains("weitergeleitet über weiterleiter.example", (string?)r[0]!["grund"]);
         // Eine gefälschte eigene Adresse wird gezeigt, aber nie zum Sperren angeboten.
         Assert.Equal("", (string?)r[1]!["domain"]);
+        Assert.Equal("verkauf@spam.example", (string?)r[2]!["absender"]);
     }
 
     [Fact]

@@ -145,6 +145,7 @@ public class ServerJobs
     {
         using var p = new Profil();
         await p.MitServer(einspielen: false);
+        p.Dienst.K.Setzen("serverDomains", JsonNode.Parse("[{\"d\":\"kunde.test\"},{\"d\":\"kunde.test\"}]"));
         var r = (await p.Rufen("domainsHolen"))!;
         var server = r["domains"]!["server"]!.AsArray();
         Assert.Equal(new[] { "kunde.test", "shop.kunde.test" }, server.Select(d => (string?)d!["d"]));
