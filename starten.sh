@@ -11,8 +11,8 @@ if [ -z "${DISPLAY:-}" ] && ! command -v Xvfb >/dev/null; then fehlt+=(xvfb); fi
 if [ ${#fehlt[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${fehlt[@]}" >/dev/null
 fi
-dotnet build 002_TorvaTra/TorvaTra.csproj -v q -nologo >/dev/null
-aus=002_TorvaTra/bin/Debug/net48
+dotnet build TorvaTra/TorvaTra.csproj -v q -nologo >/dev/null
+aus=TorvaTra/bin/Debug/net48
 mkdir -p "$aus/fenster"
 gcc -shared -fPIC -o "$aus/fenster/libuser32.so" stubs/fenster/fenster.c
 cp "$aus/fenster/libuser32.so" "$aus/fenster/libdwmapi.so"
