@@ -434,7 +434,7 @@ public sealed partial class Dienst
     {
         takt = new CancellationTokenSource();
         var tok = takt.Token;
-        _ = Task.Run(() => new cr(this, tok).ArbeitsschleifeAsync());
+        _ = Task.Run(() => new Minutenschleife(this, tok).ArbeitsschleifeAsync());
         _ = Task.Run(async () =>
         {
             while (!tok.IsCancellationRequested)

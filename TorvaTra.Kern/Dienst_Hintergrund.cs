@@ -8,7 +8,7 @@ namespace TorvaTra.Kern;
 /// täglichen Bericht.
 /// </summary>
 public sealed partial class Dienst {
-    private sealed partial class cr {
+    private sealed partial class Minutenschleife {
         public async Task ArbeitsschleifeAsync() {
             DateTime jetzt = DateTime.UtcNow;
             // The scan, mailbox and sync timers start at the current time, so their first runs
@@ -19,11 +19,11 @@ public sealed partial class Dienst {
                 letzterAbgleich = jetzt;
             DateTime letzteVersion = jetzt.AddHours(-6).AddMinutes(1); // erste Versionsprüfung eine Minute nach dem Start
 
-            try { await un.VonLanvedorMailHolen(); }
-            catch (Exception err) { un.FehlerLog("Übergabe LANVEDOR Mail", err.ToString()); }
+            try { await dienst.VonLanvedorMailHolen(); }
+            catch (Exception err) { dienst.FehlerLog("Übergabe LANVEDOR Mail", err.ToString()); }
 
-            if (un.NcDaten() is not null) {
-                try { await un.AbgleichHintergrund(); }
+            if (dienst.NcDaten() is not null) {
+                try { await dienst.AbgleichHintergrund(); }
                 catch { }
             }
 
@@ -33,83 +33,82 @@ public sealed partial class Dienst {
                 // domainsZuletzt starts at MinValue, so the first call always fetches. The time is
                 // stored before the fetch, so a failed fetch also waits 6 hours before the next
                 // try.
-                if (!un.MitServer || (DateTime.UtcNow - domainsZuletzt).TotalHours < 6)
+                if (!dienst.MitServer || (DateTime.UtcNow - domainsZuletzt).TotalHours < 6)
                     return;
                 domainsZuletzt = DateTime.UtcNow;
-                try { await un.DomainsAktualisieren(); }
+                try { await dienst.DomainsAktualisieren(); }
                 catch (Exception err) {
-                    un.Log((un.En ? "Domains from the server: " : "Domains vom Server: ") + Dienst.Erste(err.Message));
+                    dienst.Log((dienst.En ? "Domains from the server: " : "Domains vom Server: ") + Dienst.Erste(err.Message));
                 }
             }
 
             await DomainsHolen();
 
-            while (!t.IsCancellationRequested) {
+            while (!abbruch.IsCancellationRequested) {
                 // Cancelling the delay throws, and the break is the only way out of the loop.
-                try { await Task.Delay(60000, t); }
+                try { await Task.Delay(60000, abbruch); }
                 catch { break; }
 
                 jetzt = DateTime.UtcNow;
                 await DomainsHolen();
 
-                try { await un.VonLanvedorMailHolen(); }
-                catch (Exception err) { un.FehlerLog("Übergabe LANVEDOR Mail", err.ToString()); }
+                try { await dienst.VonLanvedorMailHolen(); }
+                catch (Exception err) { dienst.FehlerLog("Übergabe LANVEDOR Mail", err.ToString()); }
 
                 try {
-                    if (un.K.Schalter("autoScan", true) &&
-                        (jetzt - letzterScan).TotalMinutes >= Math.Max(1, un.K.Zahl("scanMinutes", 5))) {
+                    if (dienst.K.Schalter("autoScan", true) &&
+                        (jetzt - letzterScan).TotalMinutes >= Math.Max(1, dienst.K.Zahl("scanMinutes", 5))) {
                         letzterScan = jetzt;
                         // This runs only when at least one file in the inbox reads as Ok.
                         // Unreadable files alone never start processing.
-                        bool hatArbeit = System.Linq.Enumerable.Any(
-                            Adressen.OrdnerLesen(un.Eingang, un.Eigene, un.AliasGrenze), f => f.Ok);
+                        bool hatArbeit = Adressen.OrdnerLesen(dienst.Eingang, dienst.Eigene, dienst.AliasGrenze).Any(f => f.Ok);
                         if (hatArbeit) {
-                            un.Log(un.En ? "Self check: new files in the inbox." : "Selbstprüfung: neue Dateien im Eingang.");
-                            await un.EingangAbarbeiten(true, false);
+                            dienst.Log(dienst.En ? "Self check: new files in the inbox." : "Selbstprüfung: neue Dateien im Eingang.");
+                            await dienst.EingangAbarbeiten(true, false);
                         }
                     }
 
                     // The mailbox interval has a floor of 15 minutes. For example, postfachMinuten
                     // = 5 still gives 15.
-                    if (un.K.Schalter("autoPostfach", true) &&
-                        un.AnzahlPostfaecher > 0 &&
-                        (jetzt - letztesPostfach).TotalMinutes >= Math.Max(15, un.K.Zahl("postfachMinuten", 30))) {
+                    if (dienst.K.Schalter("autoPostfach", true) &&
+                        dienst.AnzahlPostfaecher > 0 &&
+                        (jetzt - letztesPostfach).TotalMinutes >= Math.Max(15, dienst.K.Zahl("postfachMinuten", 30))) {
                         // Die Postfachprüfung zählt auch als Abgleich.
                         letztesPostfach = letzterAbgleich = jetzt;
-                        await un.SpamCheck(false);
+                        await dienst.SpamCheck(false);
                     }
-                    else if (un.NcDaten() is not null && (jetzt - letzterAbgleich).TotalMinutes >= 15) {
+                    else if (dienst.NcDaten() is not null && (jetzt - letzterAbgleich).TotalMinutes >= 15) {
                         letzterAbgleich = jetzt;
-                        await un.AbgleichHintergrund();
+                        await dienst.AbgleichHintergrund();
                     }
 
                     // The report due check uses local time, while all other timers use UTC.
-                    if (Bericht.Faellig(un.K, DateTime.Now)) {
-                        try { await un.BerichtErstellen(true, true); }
+                    if (Bericht.Faellig(dienst.K, DateTime.Now)) {
+                        try { await dienst.BerichtErstellen(true, true); }
                         catch (Exception err) {
                             // Für heute als erledigt vermerken, sonst käme der Fehler jede Minute.
-                            un.K.Setzen("berichtZuletzt", DateTime.Now.ToString("yyyy-MM-dd"));
-                            un.Log((un.En ? "Daily report failed: " : "Täglicher Bericht fehlgeschlagen: ") + Dienst.Erste(err.Message));
-                            un.host.Hinweis(un.En ? "Mail security report" : "Mail-Security-Bericht", Dienst.Erste(err.Message), false);
+                            dienst.K.Setzen("berichtZuletzt", DateTime.Now.ToString("yyyy-MM-dd"));
+                            dienst.Log((dienst.En ? "Daily report failed: " : "Täglicher Bericht fehlgeschlagen: ") + Dienst.Erste(err.Message));
+                            dienst.host.Hinweis(dienst.En ? "Mail security report" : "Mail-Security-Bericht", Dienst.Erste(err.Message), false);
                         }
                     }
 
-                    if (un.K.Schalter("autoUpdate", true) && (jetzt - letzteVersion).TotalHours >= 6) {
+                    if (dienst.K.Schalter("autoUpdate", true) && (jetzt - letzteVersion).TotalHours >= 6) {
                         letzteVersion = jetzt;
                         try {
-                            await un.Lizenz.VersionHolen();
-                            string neu = (string?)un.Lizenz.Zustand()["serverVersion"] ?? "";
+                            await dienst.Lizenz.VersionHolen();
+                            string neu = (string?)dienst.Lizenz.Zustand()["serverVersion"] ?? "";
                             // A notice is sent only when the server reports a version newer than
-                            // "1.4.2". An empty or missing value is ignored.
-                            if (neu != "" && Aktualisierung.Neuer(neu, "1.4.2"))
-                                un.Melden("updateDa", new { version = neu });
+                            // this one. An empty or missing value is ignored.
+                            if (neu != "" && Aktualisierung.Neuer(neu, Programm.Version))
+                                dienst.Melden("updateDa", new { version = neu });
                         }
                         catch { }
                     }
                 } catch (Exception err) {
                     // Any uncaught failure skips the rest of this minute's steps. The loop then
                     // goes on with the next minute.
-                    un.FehlerLog("Hintergrund", err.ToString());
+                    dienst.FehlerLog("Hintergrund", err.ToString());
                 }
             }
         }

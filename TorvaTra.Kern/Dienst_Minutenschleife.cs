@@ -3,12 +3,12 @@ namespace TorvaTra.Kern;
 public sealed partial class Dienst
 {
     /// <summary>Die Minutenschleife: gehört zu diesem Dienst und endet mit <see cref="Ende"/>.</summary>
-    private sealed partial class cr
+    private sealed partial class Minutenschleife
     {
-        private readonly Dienst un;
-        private readonly CancellationToken t;
+        private readonly Dienst dienst;
+        private readonly CancellationToken abbruch;
 
-        public cr(Dienst un, CancellationToken t) { this.un = un; this.t = t; }
+        public Minutenschleife(Dienst dienst, CancellationToken abbruch) { this.dienst = dienst; this.abbruch = abbruch; }
     }
 
     /// <summary>Einen Bericht verschicken, neu erstellt oder gespeichert.</summary>
