@@ -138,7 +138,7 @@ public sealed partial class Dienst
     /// spaces. This keeps each entry one field on one line. For example, ["a;b", "c\nd"] gives
     /// "a,b;c d".
     /// </summary>
-    internal static string IpListeTx(params string[] l)
+    internal static string CsvZeile(params string[] l)
         => string.Join(";", l.Select(x => (x ?? "").Replace(";", ",").Replace("\r", " ").Replace("\n", " ")));
 
     /// <summary>Whitelist vom Server lesen.</summary>

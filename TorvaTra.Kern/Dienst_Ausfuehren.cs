@@ -27,138 +27,14 @@ public sealed partial class Dienst
             case "start":
                 return new
                 {
-                    version = "1.4.2",
-                    name = "lanvedor-spamguard",
+                    version = Programm.Version,
+                    name = Programm.Produkt,
                     seite = "https://lanvedor.example/product/lanvedor-spamguard/",
                     feedback = "https://lanvedor.example/lanvedor-spamguard-feedback/",
                     einst = StartEinst(),
                     lizenz = Lizenz.Zustand(),
                     autostart = host.AutostartAn,
-                    zeit = "Version: 1.4.1\n"
-                        + "Datum: 28.11.2026\n\n"
-                        + "BEHOBEN IN 1.4.1\n"
-                        + "- Start mit Windows: TorvaTra öffnete beim Hochfahren das große Fenster. "
-                        + "Jetzt startet es still im Infobereich neben der Uhr. Auch ein alter Autostart-Eintrag "
-                        + "ohne \"--tray\" wird repariert.\n"
-                        + "- Neu in Einstellungen › Windows: \"Beim Windows-Start Hauptfenster anzeigen\" (Standard aus).\n\n"
-                        + "BEHOBEN IN 1.4.0\n"
-                        + "- Leeres Fenster: Stürzt die Anzeige von Microsoft WebView2 ab, lädt TorvaTra "
-                        + "das Fenster jetzt von selbst neu. Vorher blieb nur ein dunkelblaues Fenster ohne "
-                        + "Inhalt, bis man das Programm beendet und neu gestartet hat.\n\n"
-                        + "BEHOBEN IN 1.3.9\n"
-                        + "- Blacklist: Nach einer Suche und einem Seitenwechsel blieb das alte Suchwort aktiv, "
-                        + "obwohl das Suchfeld leer war. Die Liste zeigte dann \"Nichts gefunden\", obwohl oben "
-                        + "alle Einträge gezählt wurden. Jetzt beginnt die Seite immer ohne Suchwort.\n\n"
-                        + "NEU IN 1.3.8\n"
-                        + "- Meldungen unten rechts sind jetzt so breit und so aufgebaut wie in den anderen "
-                        + "LANVEDOR-Programmen (Logo und Titel oben, Text darunter) und wachsen mit der Windows-Skalierung "
-                        + "mit. Vorher waren sie auf hoch aufgelösten Bildschirmen zu schmal.\n\n"
-                        + "NEU IN 1.3.7\n"
-                        + "- Seite \"Postfächer\": Jedes Postfach auf dem Server hat jetzt einen Schalter "
-                        + "\"Spam-Check an/aus\" statt des Hinweises \"wird geprüft\". So ist klar, dass das nur die "
-                        + "Auswahl ist und nicht gerade eine Prüfung läuft.\n\n"
-                        + "NEU IN 1.3.6\n"
-                        + "- Mail-Security-Bericht fürs Handy: Die Kachel heißt jetzt \"Geblockt\" statt "
-                        + "\"Abgewehrt\", alle vier Kacheln bleiben einzeilig.\n"
-                        + "- \"Top-Domains heute\" und \"Letzte Blockierungen\" stehen untereinander statt "
-                        + "nebeneinander. Die Domain hat die volle Breite, Anzahl und Uhrzeit stehen klein rechts. "
-                        + "Am Handy wurden die Domains vorher Buchstabe für Buchstabe umgebrochen.\n"
-                        + "- DNS-Tabelle schmaler, damit sie auch am Handy ganz zu sehen ist.\n"
-                        + "- Dienste-Status ohne Zweizeiler: Dienstnamen ohne Klammerzusatz, ClamAV-Signaturen "
-                        + "\"heute\", \"1 Tag\" oder \"x Tage\" statt \"Tag(e) alt\", ClamAV \"seit 13.11. 04:12\" "
-                        + "statt Wochentag, Datum und Zeitzone.\n\n"
-                        + "NEU IN 1.3.5\n"
-                        + "- Pop-ups kompakter: Ergebnis-, Hinweis- und Rückfrage-Fenster sind schmaler, mit engeren "
-                        + "Zeilen. Der Titel steht nur noch einmal oben in der Kopfzeile. Der Inhalt bleibt gleich.\n\n"
-                        + "NEU IN 1.3.4\n"
-                        + "- Meldungen unten rechts (z. B. nach dem Spam-Check im Hintergrund) kommen jetzt als eigenes "
-                        + "Fenster im eingestellten Design statt als graue Windows-Meldung: Haken oder Ausrufezeichen, "
-                        + "leuchtender Balken links, Kreuz zum Schließen. Es nimmt keinem Fenster den Fokus, bleibt "
-                        + "stehen, solange die Maus darauf ist, und ein Klick öffnet TorvaTra.\n\n"
-                        + "NEU IN 1.3.3\n"
-                        + "- Seite \"Domains und Postfächer\": Rechts stehen jetzt alle Postfächer vom Server, nach Domain "
-                        + "gruppiert. Ein Klick links auf eine Domain springt zu ihren Postfächern.\n"
-                        + "- Seite \"Postfächer\": Unter den eigenen IMAP-Postfächern stehen jetzt auch alle Postfächer "
-                        + "auf dem Server, mit \"wird geprüft\" oder \"aus\".\n"
-                        + "- Domains, die nur von Hand eingetragen sind und nicht auf dem Server liegen, sind "
-                        + "gekennzeichnet und lassen sich mit \"Entfernen\" direkt löschen.\n\n"
-                        + "NEU IN 1.3.2\n"
-                        + "- Neue Seite \"Domains und Postfächer\": TorvaTra holt alle Domains, Subdomains und "
-                        + "Postfächer selbst vom Mailserver (Plesk), beim Start und alle 6 Stunden, dazu der Knopf "
-                        + "\"Vom Server holen\". Neue Kunden-Domains und Postfächer kommen automatisch dazu, niemand "
-                        + "muss etwas von Hand eintragen.\n"
-                        + "- Per Häkchen auswählen, welche Domains im Bericht geprüft und welche Postfächer beim "
-                        + "Spam-Check durchsucht werden. Ab Werk ist alles an.\n"
-                        + "- Spam-Check direkt auf dem Server: Die angehakten Postfächer werden per SSH durchsucht, ganz "
-                        + "ohne Kennwort. Mails von gesperrten Absendern kommen dort in den Papierkorb.\n"
-                        + "- Eigene Domains schützen jetzt auch ihre Subdomains (shop.example.com gehört zu example.com). "
-                        + "Alle Domains auf dem Server gelten automatisch als eigene und werden nie gesperrt.\n"
-                        + "- Mail-Security-Bericht: Die DNS-Prüfung nimmt alle angehakten Domains samt Subdomains und die "
-                        + "eigenen Domains, mit Zahl der Postfächer. Bei Subdomains ohne Postfächer steht \"–\" statt "
-                        + "eines roten Kreuzes.\n"
-                        + "- spam-blacklist 1.3.2 auf dem Server: schützt alle Domains und Subdomains auf dem Server "
-                        + "selbst.\n\n"
-                        + "NEU IN 1.3.1\n"
-                        + "- Server-Skript ohne Hochladen: TorvaTra spielt spam-blacklist selbst per SSH auf den "
-                        + "Server (Knopf \"Server-Skript einspielen\" unter Verbindung). Die alte Fassung bleibt als "
-                        + "Sicherung daneben.\n"
-                        + "- Beim Start prüft TorvaTra, ob auf dem Server eine ältere Fassung liegt, und fragt "
-                        + "einmal, ob es sie ersetzen soll.\n\n"
-                        + "NEU IN 1.3.0\n"
-                        + "- Fehler behoben: Beim Sperren einer einzelnen Adresse (z. B. name@gmail.com) wurde in "
-                        + "1.2.7 bis 1.2.9 die ganze Domain an den Mailserver geschickt. Einzelne Adressen bleiben "
-                        + "jetzt Adressen, große Anbieter wie gmail.com, gmx.de oder web.de werden nie als ganze "
-                        + "Domain gesperrt.\n"
-                        + "- Einzelne Adressen kommen jetzt auch auf den Mailserver: in die Sender-Liste, die "
-                        + "Kopfzeilen-Prüfung und die globale Plesk-Liste. Die Mails werden schon beim Einliefern "
-                        + "abgewiesen.\n"
-                        + "- Abweisungstext Deutsch und Englisch: \"Abgewiesen: Absender steht auf der Sperrliste / "
-                        + "Rejected: sender is on the block list\".\n"
-                        + "- Details-Pop-up: Knopf \"In Plesk global eintragen\", wenn ein Eintrag dort noch fehlt. Die "
-                        + "Anzeige \"Kopfzeilen-Prüfung\" erkennt jetzt auch ältere Einträge.\n"
-                        + "- spam-blacklist auf dem Server: neue Fassung (einzelne Adressen, Schutz für große Anbieter, "
-                        + "zweisprachiger Text).\n\n"
-                        + "NEU IN 1.2.9\n"
-                        + "- Details zu jedem Eintrag: Ein Klick auf einen Eintrag der Blacklist oder der eigenen "
-                        + "Sperrliste öffnet ein Pop-up mit Art, Datum und Uhrzeit des Eintragens, Grund oder Vermerk, "
-                        + "Quelle (von Hand, Mail Guard, LANVEDOR Mail, Eingang, Import), in welchen Listen er steht, wie oft "
-                        + "der Mailserver ihn abgewiesen hat, den letzten Abweisungen und dem Verlauf auf dem Server. "
-                        + "Dazu die Knöpfe Kopieren und Freigeben. Auch die Zeilen unter \"Treffer auf dem Server\" "
-                        + "lassen sich anklicken.\n"
-                        + "- Export und Import für Blacklist und Whitelist: als CSV für Excel (mit Datum, Grund und "
-                        + "Quelle) oder als Textdatei. Knöpfe auf beiden Seiten und im Menü Sperren.\n"
-                        + "- Neue Einträge der eigenen Sperrliste merken sich ab jetzt Datum, Quelle und Vermerk.\n\n"
-                        + "NEU IN 1.2.8\n"
-                        + "- Spam-Check viel schneller: Je Ordner werden die Absender einmal geholt und im Programm mit "
-                        + "der Sperrliste verglichen. 1.2.7 schickte je Sperrlisten-Eintrag eine eigene Suche an den "
-                        + "Mailserver und wurde bei großer Liste nicht fertig.\n"
-                        + "- Spam-Check schreibt ins Protokoll: Start, jedes Postfach, jeder Ordner mit geprüften Mails "
-                        + "und Treffern.\n"
-                        + "- Spam-Check abbrechen: Während er läuft, wird aus \"Spam-Check jetzt\" der Knopf "
-                        + "\"Spam-Check abbrechen\".\n"
-                        + "- Letzter Bericht: Ältere Berichte aus dem Ordner \"berichte\" werden angezeigt, auch wenn "
-                        + "noch kein neuer erstellt wurde.\n\n"
-                        + "NEU IN 1.2.7\n"
-                        + "- TorvaTra ist komplett neu gebaut, im Stil von LANVEDOR Mail für Windows und LANVEDOR Burn: "
-                        + "Titelleiste, Menüs, Werkzeugleiste, Seitenleiste und Statusleiste, Knöpfe mit Symbol, Text "
-                        + "und Lichteffekt.\n"
-                        + "- 12 Designs (LANVEDOR Neon, Dunkel, Hell, Schwarz, Ozean, Wald, Abendrot, Rubin, Sand, Lavendel, "
-                        + "Silbermuschel, Hoher Kontrast) und Deutsch und Englisch.\n"
-                        + "- Neues Logo: das rote Schild, in Titelleiste, Infobereich, Lizenz und Über.\n"
-                        + "- Alle Bereiche lassen sich verschieben: Listen, Protokoll und Spalten haben einen Anfasser. "
-                        + "Fährst du über die Trennleiste, erscheint in der Mitte ein kleiner Griff mit drei Balken. Die "
-                        + "Größen bleiben gespeichert.\n"
-                        + "- Pop-ups mit verschwommenem, abgedunkeltem Hintergrund.\n"
-                        + "- Mail-Security-Bericht direkt im Spam Guard: Er holt die Zahlen selbst per SSH vom Mailserver "
-                        + "(SpamAssassin, Postfix, Blacklist, ClamAV, DNS mit SPF/DKIM/DMARC, DMARC-Reports, Dienste). "
-                        + "Auf dem Server wird dafür nichts installiert, kein Skript und kein Cron. Auf Wunsch täglich "
-                        + "per Mail.\n"
-                        + "- SSH-Schlüssel mit einem Klick erzeugen, dazu der fertige Befehl für den Server zum Kopieren.\n"
-                        + "- Der Schlüssel des Servers wird beim ersten Verbinden gemerkt und danach geprüft.\n"
-                        + "- Hilfe mit Suche im Programm.\n"
-                        + "- 14 Tage Probezeit.\n"
-                        + "- Alle Einstellungen, Postfächer, die eigene Sperrliste, der Mail-Guard-Abgleich, der Verlauf "
-                        + "und die Lizenz von 1.2.6 werden übernommen.",
+                    zeit = Texte.WasIstNeu,
                     zustand = ZustandDaten(),
                     hilfen = Hilfen.Daten,
                     arbeit = Arbeitsordner,
@@ -410,14 +286,14 @@ public sealed partial class Dienst
                 {
                     if (!MitServer) throw new ServerFehler(En ? "The whitelist lives on the mail server. Please set up the connection first." : "Die Whitelist liegt auf dem Mailserver. Bitte zuerst die Verbindung einrichten.");
                     var gelesen = Server.WhiteLesen(await Task.Run(Nachsehen));
-                    if (csv) zeilen.Append(IpListeTx(En ? "IP address or network" : "IP-Adresse oder Netz")).Append("\r\n");
+                    if (csv) zeilen.Append(CsvZeile(En ? "IP address or network" : "IP-Adresse oder Netz")).Append("\r\n");
                     else zeilen.Append("# TorvaTra – Whitelist " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "\r\n");
                     foreach (var eintrag in gelesen) { zeilen.Append(eintrag).Append("\r\n"); anzahl++; }
                 }
                 else
                 {
                     var eigene = EigeneListe();
-                    var vorgemerkt = K.Knoten("sperrlisteInfo") as JsonObject;
+                    var infos = K.Knoten("sperrlisteInfo") as JsonObject;
                     var eingetragen = new List<string>();
                     var datum = new Dictionary<string, (string Zeit, string Vermerk)>();
                     if (MitServer)
@@ -430,7 +306,7 @@ public sealed partial class Dienst
                         }
                         catch (ServerFehler) { }
                     }
-                    if (csv) zeilen.Append(IpListeTx(En ? "Entry" : "Eintrag", En ? "Type" : "Art", En ? "List" : "Liste", En ? "Added" : "Eingetragen", En ? "Reason / note" : "Grund / Vermerk", En ? "Source" : "Quelle")).Append("\r\n");
+                    if (csv) zeilen.Append(CsvZeile(En ? "Entry" : "Eintrag", En ? "Type" : "Art", En ? "List" : "Liste", En ? "Added" : "Eingetragen", En ? "Reason / note" : "Grund / Vermerk", En ? "Source" : "Quelle")).Append("\r\n");
                     else zeilen.Append("# TorvaTra – Blacklist " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "\r\n");
 
                     // Server entries may start with '!'. That marker is stripped and bare domains get
@@ -445,14 +321,14 @@ public sealed partial class Dienst
                         // entry exactly as written.
                         var klein = eintrag.TrimStart('@');
                         bool aufServer = eingetragen.Contains(klein) || eingetragen.Contains("!" + klein), bei = eigene.Contains(eintrag);
-                        var info = vorgemerkt?[eintrag] as JsonObject;
+                        var info = infos?[eintrag] as JsonObject;
                         // The date from the server wins. The locally remembered date is used only
                         // when the server has none, and the field stays empty when neither exists.
                         string zeit = datum.TryGetValue(klein, out var z) ? z.Zeit : (string?)info?["zeit"] ?? "";
                         // A note from the server is used only if it is not empty. Otherwise the
                         // local note is used, so an empty server field does not hide a local note.
                         string vermerk = datum.TryGetValue(klein, out var z2) && z2.Vermerk != "" ? z2.Vermerk : (string?)info?["vermerk"] ?? "";
-                        zeilen.Append(IpListeTx(eintrag, eintrag.StartsWith('@') ? (En ? "domain" : "Domain") : (En ? "address" : "Adresse"), aufServer && bei ? (En ? "server + own" : "Server + eigene") : aufServer ? "Server" : (En ? "own" : "eigene"), zeit, vermerk, QuelleText((string?)info?["quelle"] ?? ""))).Append("\r\n");
+                        zeilen.Append(CsvZeile(eintrag, eintrag.StartsWith('@') ? (En ? "domain" : "Domain") : (En ? "address" : "Adresse"), aufServer && bei ? (En ? "server + own" : "Server + eigene") : aufServer ? "Server" : (En ? "own" : "eigene"), zeit, vermerk, QuelleText((string?)info?["quelle"] ?? ""))).Append("\r\n");
                     }
                 }
                 // The UTF-8 byte order mark lets Excel recognise the encoding, so umlauts in
@@ -513,8 +389,8 @@ public sealed partial class Dienst
                     // failed backup does not stop the copy.
                     if (File.Exists(ziel) && !ziel.EndsWith(".alt")) { try { File.Copy(ziel, ziel + ".alt", true); } catch { } }
                     using var q = typeof(Dienst).Assembly.GetManifestResourceStream(eintrag)!;
-                    using var ziel2 = File.Create(ziel);
-                    q.CopyTo(ziel2);
+                    using var datei = File.Create(ziel);
+                    q.CopyTo(datei);
                 }
                 host.Oeffnen(voll);
                 return voll;
@@ -767,7 +643,7 @@ public sealed partial class Dienst
                 // The semaphore keeps a manual sync from running at the same time as other work
                 // guarded by arbeit. The finally block releases it even when the sync throws.
                 await arbeit.WaitAsync();
-                try { var (erster, gemeldet, am) = await MailGuardAbgleichen(true); return new { meldung = erster }; }
+                try { return new { meldung = (await MailGuardAbgleichen(true)).meldungen }; }
                 finally { arbeit.Release(); }
 
             case "ncTrennen":
@@ -779,11 +655,11 @@ public sealed partial class Dienst
 
             case "verlauf":
             {
-                var gestern = Verlauf.Laden();
+                var alle = Verlauf.Laden();
                 var neueste = new JsonArray();
                 // Newest entries come first, with at most 300 of them. Each one is cloned, because
                 // nodes from the loaded history already have a parent.
-                foreach (var eintrag in gestern.Reverse().Take(300)) neueste.Add(eintrag?.DeepClone());
+                foreach (var eintrag in alle.Reverse().Take(300)) neueste.Add(eintrag?.DeepClone());
                 return new { eintraege = neueste, monate = Verlauf.Monate(12) };
             }
 
@@ -793,11 +669,11 @@ public sealed partial class Dienst
             case "berichtLetzter":
             {
                 var letzter = Bericht.Letzter(K);
-                var veroeffentlicht = Bericht.Liste(K);
+                var gespeichert = Bericht.Liste(K);
                 // Without a report in memory, the newest saved report file is shown. The result is
                 // null when there is none.
-                if (letzter is null) return veroeffentlicht.Count == 0 ? null : new { html = File.ReadAllText(veroeffentlicht[0]), datei = veroeffentlicht[0] };
-                return new { html = Bericht.Html(letzter, K.Text("design", "lanvedor"), K.Text("sprache", "de")), datei = veroeffentlicht.FirstOrDefault() ?? "" };
+                if (letzter is null) return gespeichert.Count == 0 ? null : new { html = File.ReadAllText(gespeichert[0]), datei = gespeichert[0] };
+                return new { html = Bericht.Html(letzter, K.Text("design", "lanvedor"), K.Text("sprache", "de")), datei = gespeichert.FirstOrDefault() ?? "" };
             }
 
             case "berichtSenden":
@@ -814,9 +690,9 @@ public sealed partial class Dienst
 
             case "berichtImBrowser":
             {
-                var veroeffentlicht = Bericht.Liste(K);
-                if (veroeffentlicht.Count == 0) throw new Exception(En ? "There is no saved report yet." : "Es gibt noch keinen gespeicherten Bericht.");
-                host.Oeffnen(veroeffentlicht[0]);
+                var gespeichert = Bericht.Liste(K);
+                if (gespeichert.Count == 0) throw new Exception(En ? "There is no saved report yet." : "Es gibt noch keinen gespeicherten Bericht.");
+                host.Oeffnen(gespeichert[0]);
                 return true;
             }
 
@@ -857,7 +733,7 @@ public sealed partial class Dienst
                 string neue = (string?)aufDemServer["serverVersion"] ?? "";
                 return new
                 {
-                    eintrag = neue != "" && Aktualisierung.Neuer(neue, "1.4.2"),
+                    eintrag = neue != "" && Aktualisierung.Neuer(neue, Programm.Version),
                     version = neue,
                     hinweis = (string?)aufDemServer["versionHinweis"] ?? "",
                     hinweisEn = (string?)aufDemServer["versionHinweisEn"] ?? "",
