@@ -185,8 +185,8 @@ public static class Bericht
     {
         bool en = sprache == "en";
 
-        var pa = O(d["sa"]); var pf = O(d["postfix"]); var bl = O(d["blacklist"]);
-        var cl = O(d["clamav"]); var dm = O(d["dienste"]); var dmmarc = O(d["dmarc"]); var xml = O(d["dmarc_xml"]);
+        var sa = O(d["sa"]); var pf = O(d["postfix"]); var bl = O(d["blacklist"]);
+        var cl = O(d["clamav"]); var dm = O(d["dienste"]); var dmarc = O(d["dmarc"]); var xml = O(d["dmarc_xml"]);
 
         // Unbekannte Designs fallen auf die Standardpalette zurück
         var c = Paletten.TryGetValue(design, out var pal) ? pal : Paletten["lanvedor"];
@@ -194,29 +194,28 @@ public static class Bericht
         string farbe = c.Dunkel ? "#5fd38a" : "#1e8a3c";
         string ja   = $"<span style=\"color:{farbe};font-weight:bold\">&#10003;</span>";
         string nein = $"<span style=\"color:{c.Gefahr};font-weight:bold\">&#10007;</span>";
-        string campus = $"background:{c.Flaeche2};border:1px solid {c.Linie};border-radius:10px;";
-        string karte  = campus;
-        string harb   = $"padding:7px 10px;border-bottom:1px solid {c.Linie};font-size:14px;color:{c.Text};";
-        string wert   = harb + "text-align:right;font-weight:bold;white-space:nowrap;";
+        string karte  = $"background:{c.Flaeche2};border:1px solid {c.Linie};border-radius:10px;";
+        string zelle  = $"padding:7px 10px;border-bottom:1px solid {c.Linie};font-size:14px;color:{c.Text};";
+        string wert   = zelle + "text-align:right;font-weight:bold;white-space:nowrap;";
         string leise  = $"color:{c.Text2};";
 
-        string mu(string de, string eng) => en ? eng : de;
-        string mv(JsonNode? v)
+        string text(string de, string eng) => en ? eng : de;
+        string zahl(JsonNode? v)
         {
             long n = Z(v);
             // Thousands separators follow the report language. For example, 12345 shows as
             // "12.345" in German and "12,345" in English.
             return n.ToString("#,0", CultureInfo.GetCultureInfo(en ? "en-US" : "de-DE"));
         }
-        string mw(bool b) => b ? ja : nein;
-        string mx(string sym, string titel) =>
+        string jaNein(bool b) => b ? ja : nein;
+        string abschnitt(string sym, string titel) =>
             $"<div style=\"font-size:15px;font-weight:bold;color:{c.Akzent};border-left:4px solid {c.Akzent};padding:2px 0 2px 10px;margin:20px 16px 8px\">{sym}&nbsp; {titel}</div>";
-        string my(string zeilen) =>
+        string tabelle(string zeilen) =>
             $"<div style=\"margin:0 16px 10px;overflow-x:auto\"><table role=\"presentation\" style=\"width:100%;border-collapse:collapse;{karte}\">{zeilen}</table></div>";
-        string mz(string inhalt) => $"<div style=\"padding:2px 16px 10px;font-size:14px;line-height:1.6;color:{c.Text}\">{inhalt}</div>";
-        string na(string wert, string label, bool warn = false) =>
+        string absatz(string inhalt) => $"<div style=\"padding:2px 16px 10px;font-size:14px;line-height:1.6;color:{c.Text}\">{inhalt}</div>";
+        string kachel(string wert, string label, bool warn = false) =>
             $"<td style=\"padding:4px;width:25%\"><div style=\"{karte}text-align:center;padding:14px 2px\"><div style=\"font-size:24px;font-weight:bold;line-height:1;color:{(warn ? c.Gefahr : c.Akzent)}\">{wert}</div><div style=\"font-size:10.5px;{leise}margin-top:6px;text-transform:uppercase;letter-spacing:.2px;white-space:nowrap\">{label}</div></div></td>";
-        string nd(string x) => $"<div style=\"font-size:11px;{leise}font-weight:bold;margin:4px 16px;text-transform:uppercase\">{x}</div>";
+        string zwischentitel(string x) => $"<div style=\"font-size:11px;{leise}font-weight:bold;margin:4px 16px;text-transform:uppercase\">{x}</div>";
 
         long quelle = Z(d["zeit"]);
         // The collector's Unix time is shown in this machine's local time zone. When it is missing
@@ -224,49 +223,49 @@ public static class Bericht
         var jetzt = quelle > 0 ? DateTimeOffset.FromUnixTimeSeconds(quelle).LocalDateTime : DateTime.Now;
         var ts = jetzt.ToString(en ? "yyyy-MM-dd HH:mm" : "dd.MM.yyyy HH:mm");
         var sb = new StringBuilder();
-        sb.Append($"<!doctype html><html lang=\"{Escape(sprache)}\"><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\"><title>{mu("Mail-Security-Bericht", "Mail security report")}</title></head>");
+        sb.Append($"<!doctype html><html lang=\"{Escape(sprache)}\"><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\"><title>{text("Mail-Security-Bericht", "Mail security report")}</title></head>");
         sb.Append($"<body style=\"margin:0;padding:0;background:{c.Hg};font-family:Segoe UI,Arial,Helvetica,sans-serif;color:{c.Text}\"><div style=\"padding:20px 8px\"><div style=\"max-width:700px;margin:0 auto;background:{c.Flaeche};border:1px solid {c.Linie};border-radius:14px;overflow:hidden\">");
-        sb.Append($"<div style=\"background:{c.Akzent};padding:20px 22px\"><div style=\"color:{c.AkzentText};font-size:21px;font-weight:bold\">&#128737;&nbsp; {mu("Mail-Security-Bericht", "Mail security report")}</div><div style=\"color:{c.AkzentText};opacity:.8;font-size:13px;margin-top:4px\">{Escape(S(d["server"]))} &middot; {Escape(ts)} &middot; {mu("letzte 24 Stunden", "last 24 hours")}</div></div>");
-        sb.Append($"<table role=\"presentation\" style=\"width:100%;border-collapse:collapse\"><tr>{na(mv(pa["gescannt"]), mu("gescannt", "scanned"))}{na(mv(pa["spam"]), mu("als Spam", "as spam"), true)}{na(mv(pf["gesamt"]), mu("geblockt", "blocked"))}{na(mv(bl["domains_gesamt"]), "Blacklist")}</tr></table>");
+        sb.Append($"<div style=\"background:{c.Akzent};padding:20px 22px\"><div style=\"color:{c.AkzentText};font-size:21px;font-weight:bold\">&#128737;&nbsp; {text("Mail-Security-Bericht", "Mail security report")}</div><div style=\"color:{c.AkzentText};opacity:.8;font-size:13px;margin-top:4px\">{Escape(S(d["server"]))} &middot; {Escape(ts)} &middot; {text("letzte 24 Stunden", "last 24 hours")}</div></div>");
+        sb.Append($"<table role=\"presentation\" style=\"width:100%;border-collapse:collapse\"><tr>{kachel(zahl(sa["gescannt"]), text("gescannt", "scanned"))}{kachel(zahl(sa["spam"]), text("als Spam", "as spam"), true)}{kachel(zahl(pf["gesamt"]), text("geblockt", "blocked"))}{kachel(zahl(bl["domains_gesamt"]), "Blacklist")}</tr></table>");
 
         // The spam rate may arrive as a fraction-bearing number or an integer. Any failure leaves
         // it at 0, so 12.345 renders as "12,3" in German or "12.3" in English.
-        double quote = 0; try { quote = pa["quote"] is JsonValue qv && qv.TryGetValue(out double qd) ? qd : Z(pa["quote"]); } catch { }
+        double quote = 0; try { quote = sa["quote"] is JsonValue qv && qv.TryGetValue(out double qd) ? qd : Z(sa["quote"]); } catch { }
         string pct = quote.ToString("0.0", CultureInfo.GetCultureInfo(en ? "en-US" : "de-DE"));
-        sb.Append(mx("&#128300;", "SpamAssassin")
-          + mz(mu("Letzte 24 h: ", "Last 24 h: ") + $"<b>{mv(pa["gescannt"])}</b> {mu("Mails gescannt, davon", "mails scanned, of those")} <b>{mv(pa["spam"])}</b> {mu("als Spam markiert", "marked as spam")} (<b>{pct}&nbsp;%</b>).<br>{mu("Bayes-Lernstand", "Bayes training")}: <b>{mv(pa["bayes_spam"])}</b> Spam / <b>{mv(pa["bayes_ham"])}</b> Ham <span style=\"{leise}\">({mv(pa["bayes_tokens"])} Tokens)</span>"));
+        sb.Append(abschnitt("&#128300;", "SpamAssassin")
+          + absatz(text("Letzte 24 h: ", "Last 24 h: ") + $"<b>{zahl(sa["gescannt"])}</b> {text("Mails gescannt, davon", "mails scanned, of those")} <b>{zahl(sa["spam"])}</b> {text("als Spam markiert", "marked as spam")} (<b>{pct}&nbsp;%</b>).<br>{text("Bayes-Lernstand", "Bayes training")}: <b>{zahl(sa["bayes_spam"])}</b> Spam / <b>{zahl(sa["bayes_ham"])}</b> Ham <span style=\"{leise}\">({zahl(sa["bayes_tokens"])} Tokens)</span>"));
 
         var zl = new StringBuilder();
         foreach (var (key, label) in new[] {
-            ("milter", mu("Milter / Greylisting", "Milter / greylisting")),
-            ("unbekannt", mu("Unbekannte Empfänger", "Unknown recipients")),
-            ("relay", mu("Relay-Versuche", "Relay attempts")),
-            ("blacklist", mu("Blacklist (Sperrliste)", "Blacklist (block list)")),
-            ("spamhaus", mu("Spamhaus (IP-Ruf und Domain)", "Spamhaus (IP and domain)")),
-            ("sonstige", mu("Sonstige", "Other"))})
-            zl.Append($"<tr><td style=\"{harb}\">{label}</td><td style=\"{wert}\">{mv(pf[key])}</td></tr>");
+            ("milter", text("Milter / Greylisting", "Milter / greylisting")),
+            ("unbekannt", text("Unbekannte Empfänger", "Unknown recipients")),
+            ("relay", text("Relay-Versuche", "Relay attempts")),
+            ("blacklist", text("Blacklist (Sperrliste)", "Blacklist (block list)")),
+            ("spamhaus", text("Spamhaus (IP-Ruf und Domain)", "Spamhaus (IP and domain)")),
+            ("sonstige", text("Sonstige", "Other"))})
+            zl.Append($"<tr><td style=\"{zelle}\">{label}</td><td style=\"{wert}\">{zahl(pf[key])}</td></tr>");
         // The last row drops its bottom border so the card does not end with a doubled line.
-        zl.Append($"<tr><td style=\"{harb}border-bottom:none\"><b>{mu("Gesamt geblockt", "Total blocked")}</b></td><td style=\"{wert}border-bottom:none\">{mv(pf["gesamt"])}</td></tr>");
-        sb.Append(mx("&#128679;", mu("Postfix-Türsteher", "Postfix gatekeeper")) + my(zl.ToString()));
+        zl.Append($"<tr><td style=\"{zelle}border-bottom:none\"><b>{text("Gesamt geblockt", "Total blocked")}</b></td><td style=\"{wert}border-bottom:none\">{zahl(pf["gesamt"])}</td></tr>");
+        sb.Append(abschnitt("&#128679;", text("Postfix-Türsteher", "Postfix gatekeeper")) + tabelle(zl.ToString()));
 
-        sb.Append(mx("&#9940;", "Blacklist") + mz($"<b>{mv(bl["domains_gesamt"])}</b> {mu("Domains gesperrt", "domains blocked")} &middot; {mu("davon", "of those")} <b>{mv(bl["auto_check"])}</b> {mu("per Auto-Check", "via auto check")} &middot; {mu("heute", "today")} <b>{mv(bl["treffer"])}</b> {mu("Treffer", "hits")}."));
-        string leer = $"<tr><td style=\"{harb}{leise}\">{mu("keine", "none")}</td></tr>";
-        string dz = harb + "font-size:13px;overflow-wrap:anywhere;";
-        string rz = harb + "font-size:12px;text-align:right;white-space:nowrap;width:1%;" + leise;
-        string nb(JsonArray r) => $"<tr><td style=\"{dz}\">{Escape(S(r[0]))}</td><td style=\"{rz}font-weight:bold\">{mv(r[1])}&times;</td></tr>";
-        string nc(JsonArray r) => $"<tr><td style=\"{dz}\">{Escape(S(r[1]))}</td><td style=\"{rz}\">{Escape(Uhrzeit(S(r[0])))}</td></tr>";
+        sb.Append(abschnitt("&#9940;", "Blacklist") + absatz($"<b>{zahl(bl["domains_gesamt"])}</b> {text("Domains gesperrt", "domains blocked")} &middot; {text("davon", "of those")} <b>{zahl(bl["auto_check"])}</b> {text("per Auto-Check", "via auto check")} &middot; {text("heute", "today")} <b>{zahl(bl["treffer"])}</b> {text("Treffer", "hits")}."));
+        string leer = $"<tr><td style=\"{zelle}{leise}\">{text("keine", "none")}</td></tr>";
+        string dz = zelle + "font-size:13px;overflow-wrap:anywhere;";
+        string rz = zelle + "font-size:12px;text-align:right;white-space:nowrap;width:1%;" + leise;
+        string topZeile(JsonArray r) => $"<tr><td style=\"{dz}\">{Escape(S(r[0]))}</td><td style=\"{rz}font-weight:bold\">{zahl(r[1])}&times;</td></tr>";
+        string letzteZeile(JsonArray r) => $"<tr><td style=\"{dz}\">{Escape(S(r[1]))}</td><td style=\"{rz}\">{Escape(Uhrzeit(S(r[0])))}</td></tr>";
         // Top entries are [domain, count] pairs, and rows with fewer than two items are skipped.
-        string oben  = string.Concat(A(bl["top"]).OfType<JsonArray>().Where(r => r.Count >= 2).Select(nb));
+        string oben  = string.Concat(A(bl["top"]).OfType<JsonArray>().Where(r => r.Count >= 2).Select(topZeile));
         // Recent entries are [time, domain] and are reversed, so if the list arrives oldest first,
         // the newest block is shown at the top.
-        string latest = string.Concat(A(bl["letzte"]).OfType<JsonArray>().Where(r => r.Count >= 2).Reverse().Select(nc));
-        sb.Append(nd(mu("Top-Domains heute", "Top domains today")) + my(oben == "" ? leer : oben));
-        sb.Append(nd(mu("Letzte Blockierungen", "Last blocks")) + my(latest == "" ? leer : latest));
+        string latest = string.Concat(A(bl["letzte"]).OfType<JsonArray>().Where(r => r.Count >= 2).Reverse().Select(letzteZeile));
+        sb.Append(zwischentitel(text("Top-Domains heute", "Top domains today")) + tabelle(oben == "" ? leer : oben));
+        sb.Append(zwischentitel(text("Letzte Blockierungen", "Last blocks")) + tabelle(latest == "" ? leer : latest));
 
         // DNS-Zustand je Domain, mit Postfächern
         string dc = $"padding:7px 5px;border-bottom:1px solid {c.Linie};font-size:13px;color:{c.Text};";
         string dch = dc + leise + "font-size:10px;white-space:nowrap;";
-        var zld = new StringBuilder($"<tr><th style=\"{dch}text-align:left;padding-left:10px\">DOMAIN</th><th style=\"{dch}\">{mu("POSTF.", "BOXES")}</th><th style=\"{dch}\">SPF</th><th style=\"{dch}\">DKIM</th><th style=\"{dch}\">DMARC</th></tr>");
+        var zld = new StringBuilder($"<tr><th style=\"{dch}text-align:left;padding-left:10px\">DOMAIN</th><th style=\"{dch}\">{text("POSTF.", "BOXES")}</th><th style=\"{dch}\">SPF</th><th style=\"{dch}\">DKIM</th><th style=\"{dch}\">DMARC</th></tr>");
         foreach (var o in A(d["dns"]).OfType<JsonObject>())
         {
             string policy = S(o["policy"]) is { Length: > 0 } z ? $"<br><span style=\"font-size:10px;{leise}\">{Escape(z)}</span>" : "";
@@ -279,39 +278,39 @@ public static class Bericht
             // null.
             string postf = o["postfaecher"] is JsonValue ? ((int?)o["postfaecher"]).GetValueOrDefault().ToString() : "";
             string label = sub ? $"<span style=\"{leise}\">&#8627;</span> " + Escape(S(o["domain"])) : "<b>" + Escape(S(o["domain"])) + "</b>";
-            string ziffer(bool b) => !b && still ? $"<span style=\"{leise}\">–</span>" : mw(b);
-            zld.Append($"<tr><td style=\"{dc}padding-left:10px;overflow-wrap:anywhere\">{label}</td><td style=\"{dc}text-align:center\">{postf}</td><td style=\"{dc}text-align:center\">{ziffer(B(o["spf"]))}</td><td style=\"{dc}text-align:center\">{ziffer(B(o["dkim"]))}</td><td style=\"{dc}text-align:center;line-height:1.2\">{ziffer(B(o["dmarc"]))}{policy}</td></tr>");
+            string zeichen(bool b) => !b && still ? $"<span style=\"{leise}\">–</span>" : jaNein(b);
+            zld.Append($"<tr><td style=\"{dc}padding-left:10px;overflow-wrap:anywhere\">{label}</td><td style=\"{dc}text-align:center\">{postf}</td><td style=\"{dc}text-align:center\">{zeichen(B(o["spf"]))}</td><td style=\"{dc}text-align:center\">{zeichen(B(o["dkim"]))}</td><td style=\"{dc}text-align:center;line-height:1.2\">{zeichen(B(o["dmarc"]))}{policy}</td></tr>");
         }
         // The placeholder spans all five columns of the DNS table.
-        if (A(d["dns"]).Count == 0) zld.Append($"<tr><td colspan=\"5\" style=\"{harb}{leise}\">{mu("Keine Domains gefunden.", "No domains found.")}</td></tr>");
-        sb.Append(mx("&#129658;", mu("DNS-Gesundheit", "DNS health")) + my(zld.ToString()));
+        if (A(d["dns"]).Count == 0) zld.Append($"<tr><td colspan=\"5\" style=\"{zelle}{leise}\">{text("Keine Domains gefunden.", "No domains found.")}</td></tr>");
+        sb.Append(abschnitt("&#129658;", text("DNS-Gesundheit", "DNS health")) + tabelle(zld.ToString()));
 
         // DMARC-Aggregat-Reports
-        sb.Append(mx("&#128237;", mu("DMARC-Aggregat-Reports", "DMARC aggregate reports")));
+        sb.Append(abschnitt("&#128237;", text("DMARC-Aggregat-Reports", "DMARC aggregate reports")));
         // Without a configured DMARC mailbox the counts are not shown at all, rather than shown as
         // zero.
-        if (!B(dmmarc["eingerichtet"]))
-            sb.Append(mz($"<span style=\"{leise}\">{mu("Kein DMARC-Postfach eingestellt.", "No DMARC mailbox set.")}</span>"));
+        if (!B(dmarc["eingerichtet"]))
+            sb.Append(absatz($"<span style=\"{leise}\">{text("Kein DMARC-Postfach eingestellt.", "No DMARC mailbox set.")}</span>"));
         else
         {
-            sb.Append(mz($"<b>{mv(dmmarc["heute"])}</b> {mu("Reports in den letzten 24 h", "reports in the last 24 h")} <span style=\"{leise}\">({mu("gesamt im Postfach", "total in mailbox")}: {mv(dmmarc["gesamt"])})</span>"));
+            sb.Append(absatz($"<b>{zahl(dmarc["heute"])}</b> {text("Reports in den letzten 24 h", "reports in the last 24 h")} <span style=\"{leise}\">({text("gesamt im Postfach", "total in mailbox")}: {zahl(dmarc["gesamt"])})</span>"));
             // The XML breakdown appears only when at least one report was evaluated. At most eight
             // reporters are listed.
             if (Z(xml["reports"]) > 0)
             {
                 long fail = Z(xml["fail"]);
-                string whois = string.Join(", ", A(xml["reporter"]).Take(8).Select(S));
-                sb.Append(my(
-                    $"<tr><td style=\"{harb}\">{mu("Ausgewertete Reports", "Reports evaluated")}</td><td style=\"{wert}\">{mv(xml["reports"])}</td></tr>"
-                    + $"<tr><td style=\"{harb}\">{mu("Geprüfte Mails", "Mails checked")}</td><td style=\"{wert}\">{mv(xml["mails"])}</td></tr>"
-                    + $"<tr><td style=\"{harb}\">{mu("SPF/DKIM bestanden", "SPF/DKIM passed")}</td><td style=\"{wert}color:{farbe}\">{mv(xml["ok"])}</td></tr>"
-                    + $"<tr><td style=\"{harb}\">{mu("Fehlgeschlagen", "Failed")}</td><td style=\"{wert}color:{(fail > 0 ? c.Gefahr : farbe)}\">{mv(xml["fail"])}</td></tr>"
-                    + $"<tr><td style=\"{harb}border-bottom:none\">{mu("Melder", "Reporters")}</td><td style=\"{harb}text-align:right;border-bottom:none;overflow-wrap:anywhere\">{Escape(whois == "" ? "-" : whois)}</td></tr>"));
+                string melder = string.Join(", ", A(xml["reporter"]).Take(8).Select(S));
+                sb.Append(tabelle(
+                    $"<tr><td style=\"{zelle}\">{text("Ausgewertete Reports", "Reports evaluated")}</td><td style=\"{wert}\">{zahl(xml["reports"])}</td></tr>"
+                    + $"<tr><td style=\"{zelle}\">{text("Geprüfte Mails", "Mails checked")}</td><td style=\"{wert}\">{zahl(xml["mails"])}</td></tr>"
+                    + $"<tr><td style=\"{zelle}\">{text("SPF/DKIM bestanden", "SPF/DKIM passed")}</td><td style=\"{wert}color:{farbe}\">{zahl(xml["ok"])}</td></tr>"
+                    + $"<tr><td style=\"{zelle}\">{text("Fehlgeschlagen", "Failed")}</td><td style=\"{wert}color:{(fail > 0 ? c.Gefahr : farbe)}\">{zahl(xml["fail"])}</td></tr>"
+                    + $"<tr><td style=\"{zelle}border-bottom:none\">{text("Melder", "Reporters")}</td><td style=\"{zelle}text-align:right;border-bottom:none;overflow-wrap:anywhere\">{Escape(melder == "" ? "-" : melder)}</td></tr>"));
             }
         }
 
         // ClamAV
-        string clname = mw(B(cl["aktiv"])) + " " + (B(cl["aktiv"]) ? mu("aktiv", "running") : mu("nicht aktiv", "not running"));
+        string clname = jaNein(B(cl["aktiv"])) + " " + (B(cl["aktiv"]) ? text("aktiv", "running") : text("nicht aktiv", "not running"));
         string cseit = S(cl["seit"]);
         if (cseit is { Length: > 0 })
         {
@@ -320,14 +319,14 @@ public static class Bericht
             // Reorders "yyyy-MM-dd HH:mm" into "dd.MM. HH:mm" for German or "MM/dd HH:mm" for
             // English. Other formats are shown unchanged.
             string anzeige = !mm.Success ? cseit : (en ? $"{mm.Groups[2].Value}/{mm.Groups[3].Value} {mm.Groups[4].Value}" : $"{mm.Groups[3].Value}.{mm.Groups[2].Value}. {mm.Groups[4].Value}");
-            clname += $" <span style=\"{leise}\">({mu("seit", "since")} {Escape(anzeige)})</span>";
+            clname += $" <span style=\"{leise}\">({text("seit", "since")} {Escape(anzeige)})</span>";
         }
         string cldb = S(cl["db_version"]); string cldat = S(cl["db_datum"]);
-        string clodb = $"{mu("Dienst", "Service")}: <b>{clname}</b><br>{mu("Signatur-DB", "Signature DB")}: <b>{Escape(cldb is { Length: > 0 } ? cldb : mu("unbekannt", "unknown"))}</b>" + (cldat is { Length: > 0 } ? $" <span style=\"{leise}\">{Escape(cldat)}</span>" : "") + $"<br>{mu("Heute gefunden", "Found today")}: <b>{mv(cl["gefunden"])}</b> {mu("Viren", "viruses")} &middot; {mu("in Quarantäne", "in quarantine")}: <b>{mv(cl["quarantaene"])}</b>";
+        string cltext = $"{text("Dienst", "Service")}: <b>{clname}</b><br>{text("Signatur-DB", "Signature DB")}: <b>{Escape(cldb is { Length: > 0 } ? cldb : text("unbekannt", "unknown"))}</b>" + (cldat is { Length: > 0 } ? $" <span style=\"{leise}\">{Escape(cldat)}</span>" : "") + $"<br>{text("Heute gefunden", "Found today")}: <b>{zahl(cl["gefunden"])}</b> {text("Viren", "viruses")} &middot; {text("in Quarantäne", "in quarantine")}: <b>{zahl(cl["quarantaene"])}</b>";
         string clzuletzt = S(cl["zuletzt"]);
         if (clzuletzt is { Length: > 0 })
-            clodb += $"<br><span style=\"{leise}\">{mu("Quarantäne zuletzt geleert", "Quarantine last emptied")}: {Escape(clzuletzt)} ({mv(cl["zuletzt_anzahl"])})</span>";
-        sb.Append(mx("&#129440;", mu("ClamAV Virenscanner", "ClamAV virus scanner")) + mz(clodb));
+            cltext += $"<br><span style=\"{leise}\">{text("Quarantäne zuletzt geleert", "Quarantine last emptied")}: {Escape(clzuletzt)} ({zahl(cl["zuletzt_anzahl"])})</span>";
+        sb.Append(abschnitt("&#129440;", text("ClamAV Virenscanner", "ClamAV virus scanner")) + absatz(cltext));
 
         // Dienste-Status
         var namen = new Dictionary<string, string> { ["postfix"] = "Postfix", ["amavis"] = "Amavis", ["spamassassin"] = "SpamAssassin", ["clamav"] = "ClamAV Scanner", ["fail2ban"] = "fail2ban" };
@@ -338,28 +337,28 @@ public static class Bericht
             // Known service keys get a display name. Any other key falls back to the unit name
             // from the server.
             string name = namen.TryGetValue(S(o["key"]), out var nm) ? nm : S(o["unit"]);
-            zll.Append($"<tr><td style=\"{harb}\">{Escape(name)}</td><td style=\"{wert}color:{(ok ? farbe : c.Gefahr)}\">{mw(ok)}&nbsp;{(ok ? mu("aktiv", "running") : Escape(S(o["status"]).ToUpperInvariant()))}</td></tr>");
+            zll.Append($"<tr><td style=\"{zelle}\">{Escape(name)}</td><td style=\"{wert}color:{(ok ? farbe : c.Gefahr)}\">{jaNein(ok)}&nbsp;{(ok ? text("aktiv", "running") : Escape(S(o["status"]).ToUpperInvariant()))}</td></tr>");
         }
         // -1 marks an absent value, so "unknown" stays distinct from 0, which means today.
         // Signatures count as fresh only when they are 0 to 2 days old.
         long sigtage = dm["signatur_tage"] == null ? -1 : Z(dm["signatur_tage"]);
         bool sigok = sigtage >= 0 && sigtage < 3;
-        string sigtxt = sigtage < 0 ? mu("unbekannt", "unknown") : sigtage == 0 ? mu("heute", "today") : sigtage == 1 ? mu("1 Tag", "1 day") : mv(sigtage) + " " + mu("Tage", "days");
-        zll.Append($"<tr><td style=\"{harb}\">{mu("ClamAV Signaturen", "ClamAV signatures")}</td><td style=\"{wert}color:{(sigok ? farbe : c.Gefahr)}\">{mw(sigok)}&nbsp;{sigtxt}</td></tr>");
+        string sigtxt = sigtage < 0 ? text("unbekannt", "unknown") : sigtage == 0 ? text("heute", "today") : sigtage == 1 ? text("1 Tag", "1 day") : zahl(sigtage) + " " + text("Tage", "days");
+        zll.Append($"<tr><td style=\"{zelle}\">{text("ClamAV Signaturen", "ClamAV signatures")}</td><td style=\"{wert}color:{(sigok ? farbe : c.Gefahr)}\">{jaNein(sigok)}&nbsp;{sigtxt}</td></tr>");
         // The same sentinel applies here. 0 is shown as empty, a positive number as waiting mails,
         // and -1 or missing as unknown in muted text.
         long queue = dm["queue"] == null ? -1 : Z(dm["queue"]);
-        zll.Append($"<tr><td style=\"{harb}border-bottom:none\">{mu("Mail-Warteschlange", "Mail queue")}</td><td style=\"{wert}border-bottom:none;color:{(queue == 0 ? farbe : queue > 0 ? c.Gefahr : c.Text2)}\">{(queue == 0 ? mu("leer", "empty") : queue > 0 ? mv(queue) + " " + mu("wartend", "waiting") : mu("unbekannt", "unknown"))}</td></tr>");
-        sb.Append(mx("&#9881;", mu("Dienste-Status", "Service status")) + my(zll.ToString()));
+        zll.Append($"<tr><td style=\"{zelle}border-bottom:none\">{text("Mail-Warteschlange", "Mail queue")}</td><td style=\"{wert}border-bottom:none;color:{(queue == 0 ? farbe : queue > 0 ? c.Gefahr : c.Text2)}\">{(queue == 0 ? text("leer", "empty") : queue > 0 ? zahl(queue) + " " + text("wartend", "waiting") : text("unbekannt", "unknown"))}</td></tr>");
+        sb.Append(abschnitt("&#9881;", text("Dienste-Status", "Service status")) + tabelle(zll.ToString()));
 
         // Hinweise nur, wenn nicht alles in Ordnung ist
         var hinweise = A(d["hinweise"]).Select(S).ToHashSet();
         // Only the "maillog" hint is rendered. Other hint codes are collected but produce no
         // output.
         if (hinweise.Contains("maillog"))
-            sb.Append(mz($"<span style=\"color:{c.Gefahr}\">{string.Format(mu("Das Mail-Protokoll konnte nicht gelesen werden ({0}). Zahlen zu Postfix, Blacklist und Viren fehlen.", "The mail log could not be read ({0}). Postfix, blacklist and virus numbers are missing."), Escape(S(d["maillog"])))}</span>"));
+            sb.Append(absatz($"<span style=\"color:{c.Gefahr}\">{string.Format(text("Das Mail-Protokoll konnte nicht gelesen werden ({0}). Zahlen zu Postfix, Blacklist und Viren fehlen.", "The mail log could not be read ({0}). Postfix, blacklist and virus numbers are missing."), Escape(S(d["maillog"])))}</span>"));
 
-        sb.Append($"<div style=\"margin-top:16px;background:{c.Flaeche2};border-top:1px solid {c.Linie};padding:12px 22px;{leise}font-size:12px;text-align:center\">{mu("Erstellt von TorvaTra", "Created by TorvaTra")} {Escape("1.4.2")} &middot; {Escape(ts)}</div>");
+        sb.Append($"<div style=\"margin-top:16px;background:{c.Flaeche2};border-top:1px solid {c.Linie};padding:12px 22px;{leise}font-size:12px;text-align:center\">{text("Erstellt von TorvaTra", "Created by TorvaTra")} {Escape(Programm.Version)} &middot; {Escape(ts)}</div>");
         sb.Append("</div></div></body></html>");
         return sb.ToString();
     }
