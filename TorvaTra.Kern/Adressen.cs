@@ -122,18 +122,18 @@ public static class Adressen
         var kandidaten = new List<string>();
         if (msg is not null)
         {
-            void ij(InternetAddressList? l)
+            void aufnehmen(InternetAddressList? l)
             {
                 foreach (var m in l?.Mailboxes ?? Enumerable.Empty<MailboxAddress>())
                     if (m.Address?.Contains('@') == true)
                         kandidaten.Add(m.Address.Trim().Trim('<', '>').ToLowerInvariant());
             }
-            ij(msg.From);
+            aufnehmen(msg.From);
             foreach (var h in new[] { "Return-Path", "Sender", "Reply-To", "X-Envelope-From" })
             {
                 var roh = msg.Headers[h] ?? "";
                 if (string.IsNullOrEmpty(roh)) continue;
-                if (InternetAddressList.TryParse(roh, out var l)) ij(l);
+                if (InternetAddressList.TryParse(roh, out var l)) aufnehmen(l);
                 else foreach (Match m in SrsOderAdrRe.Matches(roh))
                     kandidaten.Add(m.Value.ToLowerInvariant());
             }
@@ -167,9 +167,9 @@ public static class Adressen
         // Datei nach einer fremden Adresse durchsuchen.
         try
         {
-            var ganz0 = File.ReadAllText(pfad, Encoding.UTF8);
+            var ganz = File.ReadAllText(pfad, Encoding.UTF8);
             // Take counts chars, not bytes, so the limit holds for any encoding of the read text.
-            var voll = new string(ganz0.Take(8000).ToArray());
+            var voll = new string(ganz.Take(8000).ToArray());
             foreach (Match m in SrsOderAdrRe.Matches(voll))
             {
                 var (v, _) = SrsAufloesen(m.Value.ToLowerInvariant());

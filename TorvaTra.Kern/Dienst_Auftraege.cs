@@ -281,12 +281,12 @@ public sealed partial class Dienst
 
         var neu = new List<string>();
         var eigene = Eigene;   // bei jeder Datei neu auslesen wäre Unsinn
-        foreach (var xPfad in dateien)
+        foreach (var pfad in dateien)
         {
             string zielOrdner;
             try
             {
-                var obj = JsonNode.Parse(File.ReadAllText(xPfad).TrimStart('\uFEFF')) as JsonObject;
+                var obj = JsonNode.Parse(File.ReadAllText(pfad).TrimStart('\uFEFF')) as JsonObject;
                 var liste = obj?["dazu"] as JsonArray ?? throw new Exception("kein Feld dazu");
                 // At most the first 500 entries per file are taken.
                 foreach (var v in liste.Take(500))   // keine kaputte Datei soll die ganze Sperrliste sprengen
@@ -314,14 +314,14 @@ public sealed partial class Dienst
             }
             catch (Exception e)
             {
-                Log((En ? "LANVEDOR Mail: file not readable: " : "LANVEDOR Mail: Datei nicht lesbar: ") + Path.GetFileName(xPfad) + ": " + e.Message);
+                Log((En ? "LANVEDOR Mail: file not readable: " : "LANVEDOR Mail: Datei nicht lesbar: ") + Path.GetFileName(pfad) + ": " + e.Message);
                 zielOrdner = Path.Combine(VonLanvedorMail, "fehler");
             }
 
             try
             {
                 Directory.CreateDirectory(zielOrdner);
-                File.Move(xPfad, Path.Combine(zielOrdner, DateTime.Now.ToString("yyyyMMdd-HHmmss-") + Path.GetFileName(xPfad)), true);
+                File.Move(pfad, Path.Combine(zielOrdner, DateTime.Now.ToString("yyyyMMdd-HHmmss-") + Path.GetFileName(pfad)), true);
             }
             catch { }
         }

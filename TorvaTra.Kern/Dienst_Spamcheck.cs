@@ -55,7 +55,7 @@ public sealed partial class Dienst
             Log((En ? "Mailbox " : "Postfach ") + kn + (En ? " …" : " wird durchsucht …"));
             try
             {
-                alle.AddRange(await System.Threading.Tasks.Task.Run(() =>
+                alle.AddRange(await Task.Run(() =>
                     Postfach.Aufraeumen(k, Geheim.Lesen((string?)k["kennwort"]), liste, darf, abbruch,
                         (o, n, t) => Log(string.Format(En
                             ? "   {0} · {1}: {2} mails checked, {3} hits"
@@ -94,7 +94,7 @@ public sealed partial class Dienst
                     ["verschieben"] = darf,
                 };
                 // The second argument is passed through to the server call unchanged.
-                var antwort = await System.Threading.Tasks.Task.Run(() => new Server(K).PostfaecherPruefen(einst, 900));
+                var antwort = await Task.Run(() => new Server(K).PostfaecherPruefen(einst, 900));
                 ServerStand(true);
                 foreach (var r in ((antwort["postfaecher"] as JsonArray) ?? new JsonArray()).OfType<JsonObject>())
                 {
@@ -158,8 +158,8 @@ public sealed partial class Dienst
         };
         // Deduplicated by the matching list entry, so the "From" line names each blocked entry
         // once however many mails it caught.
-        var als = alle.Select(t => t.Eintrag).Distinct().ToList();
-        if (als.Count > 0) meldungen.Add((En ? "From: " : "Von: ") + Adressen.Nennen(als));
+        var eintraege = alle.Select(t => t.Eintrag).Distinct().ToList();
+        if (eintraege.Count > 0) meldungen.Add((En ? "From: " : "Von: ") + Adressen.Nennen(eintraege));
         // Only when moving was allowed: a gap between found and moved then means no trash folder
         // was found for those mails.
         if (darf && alle.Count > verschoben)

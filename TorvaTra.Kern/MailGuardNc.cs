@@ -221,8 +221,8 @@ public sealed class MailGuardNc
             await Aendern(gDazu, gWeg);
         // This is the new local list and the next stand. It covers local entries plus server
         // additions, minus server removals.
-        var stand2 = hier.Union(dazuHier).Except(wegHier);
-        return new Ergebnis(Sortiert(dazuHier), Sortiert(wegHier), Sortiert(gDazu), Sortiert(gWeg), Sortiert(stand2),
+        var neuerStand = hier.Union(dazuHier).Except(wegHier);
+        return new Ergebnis(Sortiert(dazuHier), Sortiert(wegHier), Sortiert(gDazu), Sortiert(gWeg), Sortiert(neuerStand),
             Sortiert(dazuHier.Where(e => Quellen.TryGetValue(e, out var q) && q == "glxmail")));
     }
 }

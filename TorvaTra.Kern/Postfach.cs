@@ -144,7 +144,7 @@ public static class Postfach
         {
             var alle = Ordner(c);
             var korb = Korb(c, alle);
-            string konten = ((string?)konto["anmeldung"] is { Length: > 0 } a ? a : (string?)konto["email"]) ?? "";
+            string kontoName = ((string?)konto["anmeldung"] is { Length: > 0 } a ? a : (string?)konto["email"]) ?? "";
 
             foreach (var f in alle)
             {
@@ -186,21 +186,21 @@ public static class Postfach
                         if (suche.Passt(abs) is { } e)
                         {
                             bekannt.Add(m.UniqueId);
-                            gefunden.Add(new Treffer(konten, f.FullName, abs,
+                            gefunden.Add(new Treffer(kontoName, f.FullName, abs,
                                 m.Envelope?.Subject ?? "", e, false));
                         }
                     }
                 }
 
-                bool verschoben2 = false;
+                bool verschoben = false;
                 if (bekannt.Count > 0 && verschieben && korb is not null)
                 {
                     // All matches of a folder move in one call, so every Treffer of that folder is
                     // marked either all moved or all unmoved.
-                    try { f.MoveTo(bekannt, korb); verschoben2 = true; }
+                    try { f.MoveTo(bekannt, korb); verschoben = true; }
                     catch { }
                 }
-                treffer.AddRange(gefunden.Select(t => t with { Verschoben = verschoben2 }));
+                treffer.AddRange(gefunden.Select(t => t with { Verschoben = verschoben }));
                 // Reports the folder with its message count and match count, even when there are
                 // no matches.
                 melden?.Invoke(f.FullName, gesamt, gefunden.Count);

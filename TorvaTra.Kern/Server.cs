@@ -44,12 +44,12 @@ public sealed class Server
         if (pfad == "" || !File.Exists(pfad))
             throw new ServerFehler("Die Schlüsseldatei wurde nicht gefunden: " + (pfad == "" ? "(leer)" : pfad));
 
-        string logo;
+        string anfang;
         // Only the first 200 characters are read: enough to recognise a public key or a PuTTY
         // header before the key parser is tried.
-        try { using var r = new StreamReader(pfad); logo = new string(Enumerable.Range(0, 200).Select(_ => r.Read()).TakeWhile(c => c >= 0).Select(c => (char)c).ToArray()); }
+        try { using var r = new StreamReader(pfad); anfang = new string(Enumerable.Range(0, 200).Select(_ => r.Read()).TakeWhile(c => c >= 0).Select(c => (char)c).ToArray()); }
         catch (Exception e) { throw new ServerFehler("Die Schlüsseldatei ließ sich nicht öffnen: " + e.Message); }
-        if (logo.Contains("PUBLIC KEY") || logo.StartsWith("ssh-") || logo.StartsWith("ecdsa-"))
+        if (anfang.Contains("PUBLIC KEY") || anfang.StartsWith("ssh-") || anfang.StartsWith("ecdsa-"))
             throw new ServerFehler("Das ist der ÖFFENTLICHE Schlüssel (.pub). Gebraucht wird die Datei OHNE die Endung .pub, die bleibt auf deinem Rechner.");
 
         string kennwort = Geheim.Lesen(k.Text("keyPassphrase"));
@@ -66,7 +66,7 @@ public sealed class Server
         }
         catch (Exception e)
         {
-            if (logo.Contains("PuTTY-User-Key-File"))
+            if (anfang.Contains("PuTTY-User-Key-File"))
                 throw new ServerFehler("Diese PuTTY-Datei (.ppk) ließ sich nicht lesen. In PuTTYgen öffnen und über Conversions > Export OpenSSH key speichern.");
             throw new ServerFehler("Der Schlüssel konnte nicht gelesen werden: " + e.Message);
         }
@@ -289,7 +289,7 @@ public sealed class Server
         get
         {
             using var s = typeof(Server).Assembly.GetManifestResourceStream("server/spam-blacklist")!;
-            var m = System.Text.RegularExpressions.Regex.Match(new StreamReader(s).ReadToEnd(), @"SKRIPT_VERSION=""([^""]+)""");
+            var m = Regex.Match(new StreamReader(s).ReadToEnd(), @"SKRIPT_VERSION=""([^""]+)""");
             return m.Success ? m.Groups[1].Value : "";
         }
     }
@@ -300,7 +300,7 @@ public sealed class Server
         // no version line.
         var g = Lauf(@"if [ -f /usr/local/bin/spam-blacklist ]; then grep -m1 -o 'SKRIPT_VERSION=""[^""]*""' /usr/local/bin/spam-blacklist || echo KEINE; else echo FEHLT; fi", 30).Ausgabe.Trim();
         if (g == "FEHLT") return null;
-        var m = System.Text.RegularExpressions.Regex.Match(g, @"SKRIPT_VERSION=""([^""]*)""");
+        var m = Regex.Match(g, @"SKRIPT_VERSION=""([^""]*)""");
         return m.Success ? m.Groups[1].Value : "";
     }
 
