@@ -359,11 +359,10 @@ internal sealed class Hauptfenster : Form, IHost
         if (m.StartsWith("fenster."))
         {
             long id = (long?)b["id"] ?? 0;
-            object? antwort; var p = b["p"] as JsonObject ?? new JsonObject(); string? art;
             // Window commands are handled on the UI thread and answered directly, echoing "id" so
             // the page can match the reply. Every other method goes to the service on the thread
             // pool.
-            antwort = Fenster(art = m[8..], p);
+            var antwort = Fenster(m[8..], b["p"] as JsonObject ?? new JsonObject());
             Senden(System.Text.Json.JsonSerializer.Serialize(new { id, ok = true, r = antwort }));
         }
         else _ = Task.Run(async () => { var a = await dienst.Aufruf(roh); Senden(a); });
@@ -436,8 +435,8 @@ internal sealed class Hauptfenster : Form, IHost
     {
         base.OnHandleCreated(e);
         // Abgerundete Fensterecken (DWMWA_WINDOW_CORNER_PREFERENCE = DWMWCP_ROUND).
-        int dunkel = 2;
-        DwmSetWindowAttribute(Handle, 33, ref dunkel, 4);
+        int rund = 2;
+        DwmSetWindowAttribute(Handle, 33, ref rund, 4);
         // Extending the frame by one pixel at the top keeps the window shadow on the borderless
         // window.
         var r = new Raender { l = 0, r = 0, o = 1, u = 0 };
@@ -512,16 +511,15 @@ internal sealed class Hauptfenster : Form, IHost
         try
         {
             var z = dienst.ZustandDaten();
-            string termin = "TorvaTra";
+            string text = "TorvaTra";
             if ((bool?)z["server"] == true)
-                termin += "\n" + (En ? "Server: " : "Server: ")
+                text += "\n" + (En ? "Server: " : "Server: ")
                        + ((bool?)z["serverOk"] == false ? (En ? "error" : "Fehler") : (string)z["host"]!);
             if ((string?)z["check"] is { Length: > 0 } letzter)
-                termin += "\n" + (En ? "Last check: " : "Letzter Check: ") + letzter;
+                text += "\n" + (En ? "Last check: " : "Letzter Check: ") + letzter;
             // The tray tooltip text is limited to 127 characters, so longer text is cut instead of
             // failing.
-            var text = termin.Length > 127 ? termin[..127] : termin;
-            symbol.Text = text;
+            symbol.Text = text.Length > 127 ? text[..127] : text;
         }
         catch { }
     }
